@@ -453,7 +453,7 @@ namespace ValdaLia
       }
       else if (_world.objectGrid.GetValue().TryGetCollision(tile.x, tile.y, out var collision) && !ShouldRunThroughGridObject(collision))
       {
-        if (collision.type == GridObjectType.Collision)
+        if (collision.type == GridObjectType.WorldObject)
         {
           cost = pathType.collisionOccupiedTilesWeight;
         }
@@ -486,7 +486,7 @@ namespace ValdaLia
 
     private bool ShouldRunThroughGridObject(GridObject gridObject)
     {
-      if (gridObject.type == GridObjectType.Collision)
+      if (gridObject.type == GridObjectType.WorldObject)
       {
         return _world.worldObjectArray[gridObject.dataId].pathsOverwriteMe;
       }
@@ -652,7 +652,7 @@ namespace ValdaLia
       }
 
       // Overwrite the object, add it to the removed object list
-      if (isCollision && collisionData.type == GridObjectType.Collision)
+      if (isCollision && collisionData.type == GridObjectType.WorldObject)
       {
         var obj = _world.worldObjects[collisionData.id];
         _world.removedWorldObjects.Add(obj.id);

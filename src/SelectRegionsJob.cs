@@ -7,6 +7,7 @@ using Unity.Mathematics;
 using UnityEngine;
 using static Unity.Mathematics.math;
 using int2 = Unity.Mathematics.int2;
+using float2 = Unity.Mathematics.float2;
 using Random = Unity.Mathematics.Random;
 
 namespace ValdaLia
@@ -57,6 +58,7 @@ namespace ValdaLia
                 IslandCircle isl = circles[i];
                 IslandStruct isle = world.GetIsland(isl.island);
                 SelectRegions(world, isle, grid, ref isl);
+                PlaceRegionsOnGrid(isl.regions, ref grid);
                 circles[i] = isl;
                 // Objects and tiles are only written in the optional phase, once every region of
                 // the island exists.

@@ -6,7 +6,7 @@ using UnityEngine.Tilemaps;
 namespace ValdaLia
 {
     [CreateAssetMenu(menuName = "Data/WorldGen/Settings")]
-    public class WorldGenSettings : ScriptableObject
+    public partial class WorldGenSettings : ScriptableObject
     {
         private const string ADDRESSABLES_PATH = "Assets/Data/settings-world-gen.asset";
 
@@ -87,7 +87,6 @@ namespace ValdaLia
         public Vector3 upVector;
 
         public float tileSize;
-        public bool doSeparationInIslandPacking;
 
         /// <summary>
         /// Tile id 0 marks an empty tile. Conversion code also falls back to 0 when a tile cannot

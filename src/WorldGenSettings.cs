@@ -17,8 +17,7 @@ namespace ValdaLia
 	/// <summary>
 	/// Global world generation settings, accessed through a singleton instance.
 	/// </summary>
-	[CreateAssetMenu(menuName = "ValdaLia/WorldGenSettings")]
-	public class WorldGenSettings : ScriptableSingleton<WorldGenSettings>, IAssetsComponent, IConvertToStruct<WorldGenSettingsStruct>
+	public partial class WorldGenSettings : IAssetsComponent, IConvertToStruct<WorldGenSettingsStruct>
 	{
 		#region PublicFields
 
@@ -73,7 +72,7 @@ namespace ValdaLia
 		}
 	}
 
-	public struct WorldGenSettingsStruct
+	public struct WorldGenSettingsStruct : IDisposable
 	{
 		public int minimumIslandCount;
 		public int maximumIslandCount;
@@ -98,6 +97,13 @@ namespace ValdaLia
 		{
 			worldSeed = seed;
 			islandSeed = seed;
+		}
+
+		/// <summary>
+		/// Holds no native memory; Dispose exists only to fit the disposable conversion pattern.
+		/// </summary>
+		public void Dispose()
+		{
 		}
 	}
 }

@@ -3,6 +3,7 @@ using Unity.Collections;
 using UnityEngine;
 using UnityEngine.Tilemaps;
 using GGUtil;
+using GGUtil.Containers;
 using ValdaLia.Tools;
 
 namespace ValdaLia
