@@ -42,12 +42,13 @@ namespace WorldGenerationExample
             roadType.collisionOccupiedTilesWeight = 25;
             roadType.regionPlacedTilesWeight = 15;
             roadType.perlinScale = 0.2f;
+            roadType.perlinWeightForDistanceFromCenter = AnimationCurve.Linear(0, 1, 1, 0);
 
             WorldObject tree = Object("Tree"), pine = Object("Pine"), boulder = Object("Boulder", 2, 2), bush = Object("Bush"),
                 signpost = Object("Signpost"), lamp = Object("Lamp"), shrubbery = Object("Shrubbery");
             tree.variations = new[] { pine };
             bush.pathsOverwriteMe = true;
-            boulder.bannedTiles = new[] { water };
+            boulder.bannedTiles = new[] { sand };
             shrubbery.isCollection = true;
             shrubbery.collectionSpawnChance = 0.6f;
             shrubbery.variations = new[] { bush, pine };
@@ -87,7 +88,7 @@ namespace WorldGenerationExample
                 new ObjectDistribution(boulder, ObjectDistribution.DistributionType.Weight, 0, 0, 0.4f),
                 new ObjectDistribution(signpost, ObjectDistribution.DistributionType.Count, 1, 2, 0),
             };
-            meadow.regions = new[] { Regions(RegionDistribution.Priority.Low, 0, 0, 0.08f, ruins) };
+            meadow.regions = new[] { Regions(RegionDistribution.Priority.High, 0, 0, 0.08f, ruins) };
 
             var desert = Make<BiomePalette>("Desert");
             desert.groundTiles = new[] { new GroundTileDistribution(sand, 0.6f), new GroundTileDistribution(stone, 1f) };
@@ -114,6 +115,7 @@ namespace WorldGenerationExample
             dunes.customBridge = ropeBridge;
             dunes.objectLimiters = new[] { new IslandRegionLimiter { regionGroup = sacredSites, max = 1 } };
             Island isle = Island("Isle", meadow, 11, 9);
+            isle.regions = new[] { Regions(RegionDistribution.Priority.Low, 0, 1, 0, camp) };
             isle.fragmentsThatUnlock = new[] { new WorldFragments { fragmentArray = new[] { mapPiece } } };
 
             var settings = Make<WorldGenSettings>("WorldGenSettings");
@@ -137,7 +139,7 @@ namespace WorldGenerationExample
             homeSpawner.children.Add(Spawner(dunes, 0, 0, 2, 3, 28, 36));
             world.islands.Add(homeSpawner);
             world.islands.Add(Spawner(isle, 24, 24, 1, 1, 0, 4));
-            world.limitedObjects = new[] { new WorldRegionLimiter { regionGroup = sacredSites, chance = 1, min = 1, max = 3 } };
+            world.limitedObjects = new[] { new WorldRegionLimiter { regionGroup = sacredSites, chance = 1, min = 4, max = 6 } };
             return world;
         }
 

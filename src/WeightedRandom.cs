@@ -68,14 +68,14 @@ namespace ValdaLia
                 var large = larger[larger.Length - 1];
                 larger.Resize(larger.Length - 1, NativeArrayOptions.ClearMemory);
 
-                // The stored value is the small entry's weight times the count; with weights 0.1
+                // The stored value is the small entry's weight over the average; with weights 0.1
                 // and 0.9 that is 0.2.
-                aliases[j] = new Alias(small, large, p[small] * p.Length);
+                aliases[j] = new Alias(small, large, p[small] / avg);
 
                 // The large entry gives away what fills the small slot up to the average.
                 p[large] = p[large] + p[small] - avg;
 
-                if (p[large] < 1f / p.Length)
+                if (p[large] < avg)
                     smaller.Add(large);
                 else
                     larger.Add(large);
