@@ -25,7 +25,6 @@ namespace GGUtil
         public struct Info
         {
             public int id;
-            public T asset;
         }
 
         private static List<T> _list = new List<T>();
@@ -40,7 +39,7 @@ namespace GGUtil
             _list = UnityEngine.Object.loaded.OfType<T>().ToList();
             _infos = new Dictionary<T, Info>();
             for (int i = 0; i < _list.Count; i++)
-                _infos.Add(_list[i], new Info { id = i + 1, asset = _list[i] });
+                _infos.Add(_list[i], new Info { id = i + 1 });
             yield break;
         }
 
