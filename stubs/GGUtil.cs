@@ -171,16 +171,10 @@ namespace StandIns
             {
                 case null: Mix(ref hash, 0); return;
                 case bool b: Mix(ref hash, b ? 1u : 0u); return;
-                case int i: Mix(ref hash, (uint)i); return;
-                case uint u: Mix(ref hash, u); return;
                 case float f: Mix(ref hash, (uint)BitConverter.SingleToInt32Bits(f)); return;
-                case Enum e: Mix(ref hash, (uint)Convert.ToInt64(e)); return;
-                case byte or sbyte or short or ushort or char: Mix(ref hash, (uint)Convert.ToInt64(value)); return;
-                case long or ulong: ulong l = value is long s ? unchecked((ulong)s) : (ulong)value; Mix(ref hash, (uint)l); Mix(ref hash, (uint)(l >> 32)); return;
-                case double d: long bits = BitConverter.DoubleToInt64Bits(d); Mix(ref hash, (uint)bits); Mix(ref hash, (uint)(bits >> 32)); return;
-                case string text: foreach (char c in text) Mix(ref hash, c); return;
+                // The integer types and enums.
+                case IConvertible number: Mix(ref hash, (uint)Convert.ToInt64(number)); return;
                 case IElementSource container: FeedAll(ref hash, container.Elements); return;
-                case Array array: FeedAll(ref hash, array); return;
             }
             Type type = value.GetType();
             if (!type.IsValueType)

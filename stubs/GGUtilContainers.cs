@@ -139,18 +139,16 @@ namespace GGUtil.Containers
         public void Dispose() { set = null; }
     }
 
-    public enum PriorityQueueType { Min, Max }
+    public enum PriorityQueueType { Min }
 
-    /// <summary>Hands on to the framework's PriorityQueue; Pop gives the smallest (Min) or largest (Max) by CompareTo.</summary>
+    /// <summary>Hands on to the framework's PriorityQueue; Pop gives the smallest by CompareTo.</summary>
     public struct UnsafeNativePriorityQueue<T> where T : struct, IComparable<T>
     {
         private PriorityQueue<T, T> _queue;
 
         public UnsafeNativePriorityQueue(PriorityQueueType type, Allocator allocator)
         {
-            _queue = new PriorityQueue<T, T>(type == PriorityQueueType.Min
-                ? Comparer<T>.Create((a, b) => a.CompareTo(b))
-                : Comparer<T>.Create((a, b) => b.CompareTo(a)));
+            _queue = new PriorityQueue<T, T>(Comparer<T>.Create((a, b) => a.CompareTo(b)));
         }
 
         public int Count => _queue.Count;

@@ -18,11 +18,10 @@ namespace Unity.Collections
     /// <summary>Text of at most 125 characters; a longer string is cut, as its capacity is fixed.</summary>
     public struct FixedString128
     {
-        public const int Capacity = 125;
+        private const int CAPACITY = 125;
         private readonly string _value;
-        public FixedString128(string value) => _value = value.Length > Capacity ? value.Substring(0, Capacity) : value;
+        public FixedString128(string value) => _value = value.Length > CAPACITY ? value.Substring(0, CAPACITY) : value;
         public static implicit operator FixedString128(string value) => new FixedString128(value);
-        public override string ToString() => _value ?? "";
     }
 
     public struct NativeArray<T> : IElementSource where T : struct
@@ -37,7 +36,6 @@ namespace Unity.Collections
         internal NativeArray(Storage<T> storage) => this.storage = storage;
 
         public int Length => storage.Count();
-        public bool IsCreated => storage.Alive();
         public T this[int index] { get => storage.Get(index); set => storage.Set(index, value); }
 
         public void Sort<U>(U comparer) where U : IComparer<T> => Array.Sort(storage.items, 0, storage.length, comparer);
@@ -54,7 +52,7 @@ namespace Unity.Collections
         public NativeList(Allocator allocator) => storage = new Storage<T>(8);
 
         public int Length => storage.Count();
-        public T this[int index] { get => storage.Get(index); set => storage.Set(index, value); }
+        public T this[int index] => storage.Get(index);
         public void Add(T value) => storage.Add(value);
         public void Sort<U>(U comparer) where U : IComparer<T> => Array.Sort(storage.items, 0, storage.length, comparer);
         public void Dispose() { storage.Free(); storage = null; }
@@ -66,7 +64,7 @@ namespace Unity.Collections
 
         public NativeHashMap(int capacity, Allocator allocator) => map = new MapStorage<TKey, TValue>(capacity);
 
-        public TValue this[TKey key] { get => map.Live()[key]; set => map.Live()[key] = value; }
+        public TValue this[TKey key] { set => map.Live()[key] = value; }
         public void Add(TKey key, TValue value) => map.Live().Add(key, value);
         public bool TryGetValue(TKey key, out TValue value) => map.Live().TryGetValue(key, out value);
         public bool Remove(TKey key) => map.Live().Remove(key);

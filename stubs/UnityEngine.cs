@@ -63,7 +63,6 @@ namespace UnityEngine
     public static class Debug
     {
         public static void Log(object message) => Console.Out.WriteLine(message);
-        public static void Log(object message, Object context) => Console.Out.WriteLine(message);
         public static void LogError(object message) => Console.Error.WriteLine(message);
         public static void LogError(object message, Object context) => Console.Error.WriteLine(message);
     }
@@ -94,8 +93,6 @@ namespace UnityEngine
             return new AnimationCurve(new Keyframe(timeStart, valueStart, 0, slope), new Keyframe(timeEnd, valueEnd, slope, 0));
         }
 
-        public float Evaluate(float time) => Evaluate(keys, time);
-
         /// <summary>Cubic Hermite between the two keys around time; held flat before the first and after the last.</summary>
         internal static float Evaluate(Keyframe[] keys, float time)
         {
@@ -124,7 +121,6 @@ namespace UnityEngine
     public struct Vector2Int
     {
         public int x, y;
-        public Vector2Int(int x, int y) { this.x = x; this.y = y; }
     }
 
     public struct Vector3
@@ -132,7 +128,6 @@ namespace UnityEngine
         public float x, y, z;
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
         public static Vector3 operator *(float d, Vector3 v) => new Vector3(d * v.x, d * v.y, d * v.z);
-        public static Vector3 operator *(Vector3 v, float d) => d * v;
     }
 
     public struct Quaternion
@@ -167,10 +162,7 @@ namespace UnityEngine
             a.w * b.w - a.x * b.x - a.y * b.y - a.z * b.z);
     }
 
-    public struct Color
-    {
-        public float r, g, b, a;
-    }
+    public struct Color { }
 
     public class Texture : Object { }
 
@@ -216,7 +208,7 @@ namespace UnityEngine
 
         public class Tilemap
         {
-            public enum Orientation { XY, XZ, YX, YZ, ZX, ZY, Custom }
+            public enum Orientation { XY, XZ }
         }
     }
 

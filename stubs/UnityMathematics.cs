@@ -15,13 +15,9 @@ namespace Unity.Mathematics
         public static float2 operator +(float2 a, float2 b) => new float2(a.x + b.x, a.y + b.y);
         public static float2 operator -(float2 a, float2 b) => new float2(a.x - b.x, a.y - b.y);
         public static float2 operator -(float2 a) => new float2(-a.x, -a.y);
-        public static float2 operator *(float2 a, float2 b) => new float2(a.x * b.x, a.y * b.y);
         public static float2 operator *(float2 a, float s) => new float2(a.x * s, a.y * s);
         public static float2 operator *(float s, float2 a) => new float2(a.x * s, a.y * s);
         public static float2 operator /(float2 a, float s) => new float2(a.x / s, a.y / s);
-        public static float2 operator /(float2 a, float2 b) => new float2(a.x / b.x, a.y / b.y);
-        public static bool operator ==(float2 a, float2 b) => a.x == b.x && a.y == b.y;
-        public static bool operator !=(float2 a, float2 b) => !(a == b);
 
         public static implicit operator float2(int2 v) => new float2(v.x, v.y);
         public static explicit operator int2(float2 v) => new int2((int)v.x, (int)v.y);
@@ -34,24 +30,9 @@ namespace Unity.Mathematics
         public override string ToString() => $"float2({x}, {y})";
     }
 
-    public struct float3 : IEquatable<float3>
+    public struct float3
     {
         public float x, y, z;
-
-        public float3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
-
-        public static float3 operator +(float3 a, float3 b) => new float3(a.x + b.x, a.y + b.y, a.z + b.z);
-        public static float3 operator -(float3 a, float3 b) => new float3(a.x - b.x, a.y - b.y, a.z - b.z);
-        public static float3 operator -(float3 a) => new float3(-a.x, -a.y, -a.z);
-        public static float3 operator *(float3 a, float s) => new float3(a.x * s, a.y * s, a.z * s);
-        public static float3 operator *(float s, float3 a) => new float3(a.x * s, a.y * s, a.z * s);
-
-        public bool Equals(float3 o) => x == o.x && y == o.y && z == o.z;
-        public override bool Equals(object o) => o is float3 f && Equals(f);
-        public override int GetHashCode() =>
-            unchecked(BitConverter.SingleToInt32Bits(x) * 73856093 ^ BitConverter.SingleToInt32Bits(y) * 19349663
-                      ^ BitConverter.SingleToInt32Bits(z) * 83492791);
-        public override string ToString() => $"float3({x}, {y}, {z})";
     }
 
     public struct int2 : IEquatable<int2>
@@ -62,26 +43,19 @@ namespace Unity.Mathematics
 
         public static int2 operator +(int2 a, int2 b) => new int2(a.x + b.x, a.y + b.y);
         public static int2 operator -(int2 a, int2 b) => new int2(a.x - b.x, a.y - b.y);
-        public static int2 operator -(int2 a) => new int2(-a.x, -a.y);
-        public static bool operator ==(int2 a, int2 b) => a.x == b.x && a.y == b.y;
-        public static bool operator !=(int2 a, int2 b) => !(a == b);
 
         public bool Equals(int2 o) => x == o.x && y == o.y;
         public override bool Equals(object o) => o is int2 i && Equals(i);
         public override int GetHashCode() => unchecked(x * 73856093 ^ y * 19349663);
-        public override string ToString() => $"int2({x}, {y})";
     }
 
-    public struct int3 : IEquatable<int3>
+    public struct int3
     {
         public int x, y, z;
 
         public int3(int x, int y, int z) { this.x = x; this.y = y; this.z = z; }
 
-        public bool Equals(int3 o) => x == o.x && y == o.y && z == o.z;
-        public override bool Equals(object o) => o is int3 i && Equals(i);
         public override int GetHashCode() => unchecked(x * 73856093 ^ y * 19349663 ^ z * 83492791);
-        public override string ToString() => $"int3({x}, {y}, {z})";
     }
 
     public static class math
@@ -92,7 +66,6 @@ namespace Unity.Mathematics
         public static float abs(float x) => Math.Abs(x);
         public static int abs(int x) => Math.Abs(x);
         public static float clamp(float x, float a, float b) => max(a, min(b, x));
-        public static int clamp(int x, int a, int b) => max(a, min(b, x));
         public static float saturate(float x) => clamp(x, 0f, 1f);
         public static float sin(float x) => MathF.Sin(x);
         public static float cos(float x) => MathF.Cos(x);
@@ -102,9 +75,7 @@ namespace Unity.Mathematics
         public static float atan2(float y, float x) => MathF.Atan2(y, x);
         public static float pow(float x, float y) => MathF.Pow(x, y);
         public static float min(float a, float b) => a < b ? a : b;
-        public static int min(int a, int b) => a < b ? a : b;
         public static float max(float a, float b) => a > b ? a : b;
-        public static int max(int a, int b) => a > b ? a : b;
         public static float lerp(float a, float b, float t) => a + (b - a) * t;
         public static float dot(float2 a, float2 b) => a.x * b.x + a.y * b.y;
         public static float lengthsq(float2 v) => dot(v, v);

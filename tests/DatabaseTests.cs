@@ -116,7 +116,7 @@ namespace WorldGeneration.Tests
 
             WorldGenSettingsStruct data = settings.Convert(Allocator.Temp);
             Assert.Equal((1, 8, 100, 64), (data.minimumIslandCount, data.maximumIslandCount, data.maxIslandPackingIterations, data.maxRegionSize));
-            Assert.Equal(settings.falloffCurve.Evaluate(0.4f), data.falloffCurve.Evaluate(0.4f));
+            Assert.Equal(0.4f, data.falloffCurve.Evaluate(0.4f), 5);
             data.SetSeed(42);
             Assert.Equal((42, 42), (data.worldSeed, data.islandSeed));
         }
