@@ -318,10 +318,10 @@ namespace ValdaLia {
                         bool biomeBool = useA ? isla.useCustomBridgeBiome : islb.useCustomBridgeBiome;
                         IslandCircle targetIsland = useA ? islandA : islandB;
                         int2 coord = new int2((int)currX, (int)currY);
-                        // Blend is 0 at the split and reaches 1 once ratio is
-                        // borderNoiseBlendScale away from it, moving the ground noise from one
-                        // palette to the other.
-                        float blend = saturate(abs(ratio - middlePoint) / borderNoiseBlendScale);
+                        // Blend is 0.5 at the split and runs from 0 on A's side to 1 on B's side
+                        // once ratio is borderNoiseBlendScale away from it, moving the ground
+                        // noise from A's palette to B's.
+                        float blend = saturate(0.5f + (ratio - middlePoint) / (2 * borderNoiseBlendScale));
                         int ground = GetGround(coord.x, coord.y, _perlinOffset, g1, g2, blend, useA);
                         // Only tiles this call actually painted are recorded, so no tile lands in
                         // two ground lists.

@@ -540,12 +540,10 @@ namespace ValdaLia
       if (yRatio <= 1)
       {
         // This scales the half-width by segment length over x-extent, so diagonal segments get
-        // enough offset lines. For width 3 on a diagonal step it gives 2*1.414/2, about 1.41,
-        // which means two offset passes.
+        // enough offset lines. For width 3 it gives 1 on a straight step and 2*1.414/2, about
+        // 1.41, on a diagonal one, which both mean one offset line on each side.
         float extraLinesUp = (width - 1) * math.sqrt(math.pow(p2.x - p1.x, 2) + math.pow(p2.y - p1.y, 2)) / (2 * math.abs(p2.x - p1.x));
-        // Pass 0 offsets by zero, so the centre line is drawn again, and duplicate tiles are added
-        // to the per-distribution lists.
-        for (int linesUp = 0; linesUp < extraLinesUp; linesUp++)
+        for (int linesUp = 1; linesUp <= extraLinesUp; linesUp++)
         {
           BresenhamLine(path, p1 + new int2(0, -linesUp), p2 + new int2(0, -linesUp), width, pathType, p1, p2);
           BresenhamLine(path, p1 + new int2(0, linesUp), p2 + new int2(0, linesUp), width, pathType, p1, p2);
@@ -554,7 +552,7 @@ namespace ValdaLia
       else
       {
         float extraLinesUp = (width - 1) * math.sqrt(math.pow(p2.x - p1.x, 2) + math.pow(p2.y - p1.y, 2)) / (2 * math.abs(p2.y - p1.y));
-        for (int linesUp = 0; linesUp < extraLinesUp; linesUp++)
+        for (int linesUp = 1; linesUp <= extraLinesUp; linesUp++)
         {
           BresenhamLine(path, p1 + new int2(-linesUp, 0), p2 + new int2(-linesUp, 0), width, pathType, p1, p2);
           BresenhamLine(path, p1 + new int2(linesUp, 0), p2 + new int2(linesUp, 0), width, pathType, p1, p2);
@@ -694,8 +692,9 @@ namespace ValdaLia
         var tileIndex = location.x + location.y * _world.width;
         list.Add(tileIndex);
 
-        // Ensure we update the cache
-        _costCache.Remove(new TileAndPathType(location, pathType.id));
+        // Ensure we update the cache, for every path type
+        for (int t = 0; t < _world.pathTypeArray.Length; t++)
+          _costCache.Remove(new TileAndPathType(location, _world.pathTypeArray[t].id));
 
         if (dist.doNotReplaceWithAnotherPath)
         {

@@ -66,7 +66,7 @@ namespace ValdaLia
 
 			for (int i = 0; i < pathTileDistribution.Length; i++)
 			{
-				pathTypeStruct.pathTileDistribution[i] = pathTileDistribution[i].Convert();
+				pathTypeStruct.pathTileDistribution[i] = pathTileDistribution[i].Convert(allocator);
 			}
 			
 			return pathTypeStruct;
@@ -153,7 +153,7 @@ namespace ValdaLia
 		/// <summary>
 		/// Converts one distribution entry for use in jobs.
 		/// </summary>
-		public PathTileDistributionStruct Convert()
+		public PathTileDistributionStruct Convert(Allocator allocator)
 		{
 			var dist = new PathTileDistributionStruct();
 			dist.threshold = threshold;
@@ -161,9 +161,9 @@ namespace ValdaLia
 			dist.objectDensity = objectDensity;
 			if (objectDistributions != null)
 			{
-				// Always allocated with TempJob, whatever allocator the owning PathType used. This
-				// array is freed by PathTileDistributionStruct.Dispose.
-				dist.objects = new UnsafeNativeArray<ObjectDistributionStruct>(objectDistributions.Length, Allocator.TempJob);
+				// Allocated with the owning PathType's allocator. This array is freed by
+				// PathTileDistributionStruct.Dispose.
+				dist.objects = new UnsafeNativeArray<ObjectDistributionStruct>(objectDistributions.Length, allocator);
 				for (int j = 0; j < objectDistributions.Length; j++)
 				{
 					dist.objects[j] = new ObjectDistributionStruct(objectDistributions[j]);
@@ -174,7 +174,7 @@ namespace ValdaLia
 				// A null source array still gets an empty array, so Dispose and the checksum
 				// always have a valid container.
 				dist.objects =
-					new UnsafeNativeArray<ObjectDistributionStruct>(0, Allocator.TempJob);
+					new UnsafeNativeArray<ObjectDistributionStruct>(0, allocator);
 			}
 			
 			dist.tileId = WorldDatabase.GetTileById(tile);

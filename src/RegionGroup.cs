@@ -1,5 +1,6 @@
 using System;
 using GGUtil.Containers;
+using GGUtil.Hash;
 using ValdaLia.Tools;
 using Unity.Collections;
 using UnityEngine;
@@ -28,9 +29,11 @@ namespace ValdaLia
 		}
 	}
 
-	public struct RegionGroupStruct : IDisposable
+	public struct RegionGroupStruct : IDisposable, ICustomChecksum
 	{
 		public UnsafeNativeArray<int> regionIds;
+
+		public uint GetChecksum() => GGHash.CalculateChecksum(regionIds);
 
 		public void Dispose()
 		{

@@ -167,12 +167,11 @@ namespace ValdaLia
         private float2 GetWorldPosition(float2 localPosition, int parentCircleIndex)
         {
             float2 pos = localPosition;
-            //we start at the current island candidate, grab it from the native array based on the index, grab its parent index and add to the position
-            while (parentCircleIndex != -1)
+            //the parent circle already holds its world position, so only the direct parent's position is added
+            if (parentCircleIndex != -1)
             {
                 IslandCircle cand = world.circles[parentCircleIndex];
                 pos += cand.position;
-                parentCircleIndex = cand.parentCircle;
             }
             return pos;
         }

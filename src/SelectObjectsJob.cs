@@ -160,7 +160,7 @@ namespace ValdaLia
         internal static Rectangle CreateObject(IslandCircle c, IslandStruct isl, WorldObjectStruct worldObj, UnsafeNativeArray<int> mapArray, WorldStruct world, ref Random random, WorldObjGrid grid, out bool canPlace)
         {
             canPlace = false;
-            // The id is taken before placement, so a failed attempt still uses one.
+            // The id is the list length, so a failed attempt leaves it to the next object.
             var r = new Rectangle(world.GetNextObjectId(), 0, 0, worldObj.width, worldObj.height, false, SelectObject(ref random, worldObj, true));
             for (var j = 0; j < MAX_ITERATIONS; j += 1)
             {

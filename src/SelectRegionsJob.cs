@@ -282,10 +282,10 @@ namespace ValdaLia
             {
                 HalfBridge bridge = c.halfBridges[i];
                 if (i == 0)
-                    halfBridgeTranslation = cornerOutside - bridge.GetClosestPoint(c, cornerOutside);
+                    halfBridgeTranslation = bridge.GetClosestPoint(c, cornerOutside) - cornerOutside;
                 else
                 {
-                    var translation = cornerOutside - bridge.GetClosestPoint(c, cornerOutside);
+                    var translation = bridge.GetClosestPoint(c, cornerOutside) - cornerOutside;
                     if (lengthsq(translation) < lengthsq(halfBridgeTranslation))
                         halfBridgeTranslation = translation;
                 }

@@ -82,7 +82,7 @@ namespace ValdaLia
             {
                 for (int y = minY; y < minY + objHeight; y++)
                 {
-                    if (x <= 0 || y <= 0 || x >= width || y >= height) { continue; }
+                    if (x < 0 || y < 0 || x >= width || y >= height) { continue; }
 
                     var gridObject = new GridObject()
                     {

@@ -96,11 +96,12 @@ namespace ValdaLia {
             {
                 int groupId = WorldDatabase.GetRegionGroupId(world.limitedObjects[i].regionGroup);
                 LimitedRegionPopulator populator = new LimitedRegionPopulator(world.limitedObjects[i], allocator);
-                // For a duplicate group id, only the first populator is kept.
+                // For a duplicate group id, only the first populator is kept; the other is freed.
                 if (limitedRegionPopulator.ContainsKey(groupId))
                 {
                     // The message is built but never logged or stored.
                     _ = (FixedString128)string.Format("Limited region populator {0} in world {1} has a duplicate ID {2} in it! One of these populators will be ignored", i, world.name, groupId);
+                    populator.Dispose();
                 }
                 else
                 {
@@ -308,6 +309,7 @@ namespace ValdaLia {
                     GGHash.CalculateChecksum<Rectangle>(worldObjects),
                     GGHash.CalculateCustomChecksum<IslandStruct>(islandArray),
                     GGHash.CalculateCustomChecksum<RegionDataStruct>(regionArray),
+                    GGHash.CalculateCustomChecksum<RegionGroupStruct>(regionGroupArray),
                     GGHash.CalculateCustomChecksum<BiomePaletteStruct>(biomeArray),
                     GGHash.CalculateCustomChecksum<WorldObjectStruct>(worldObjectArray),
                     GGHash.Combine(

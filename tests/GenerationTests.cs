@@ -73,6 +73,25 @@ namespace WorldGeneration.Tests
                 Assert.Equal(unlocked ? 1 : 0, circles.Count(c => c.island == Island("Isle")));
                 data.Dispose();
             }
+
+            // A grandchild lies around its own parent, whose position is already a world position.
+            var nested = ScriptableObject.CreateInstance<GeneratedWorld>();
+            IslandSpawner Spawner(string island, float offset) => new IslandSpawner
+            {
+                island = WorldDatabase.islandList.Find(i => i.name == island), spawnPosition = offset == 0 ? new Vector2(64, 48) : new Vector2(0, 0),
+                minCount = 1, maxCount = 1, minRandomOffset = offset, maxRandomOffset = offset, spawnProbability = 1, children = new List<IslandSpawner>(),
+            };
+            IslandSpawner root = Spawner("Home", 0), dunesSpawner = Spawner("Dunes", 30);
+            dunesSpawner.children.Add(Spawner("Dunes", 10));
+            root.children.Add(dunesSpawner);
+            nested.islands.Add(root);
+            var tree = new WorldStruct(nested, new int[0], 0, Allocator.Persistent);
+            new SelectIslandsJob(tree, 5).Execute();
+            UnityEngine.Object.loaded.Remove(nested);
+            Assert.Equal(3, tree.circles.Length);
+            Assert.Equal(30f, math.distance(tree.circles[1].position, tree.circles[0].position), 3);
+            Assert.Equal(10f, math.distance(tree.circles[2].position, tree.circles[1].position), 3);
+            tree.Dispose();
         }
 
         [Fact]
@@ -325,6 +344,20 @@ namespace WorldGeneration.Tests
                         painted.Add(path.pathTiles[d][t]);
             }
             Assert.All(painted, tile => Assert.Contains(world.mapTiles[tile], pathTiles));
+            // A straight step is three tiles wide: both tiles beside it are painted, or held by
+            // something the path goes round.
+            WorldObjGrid grid = world.objectGrid.GetValue();
+            for (int i = 0; i < world.paths.Length; i++)
+            {
+                for (int j = 1; j < world.paths[i].path.Length; j++)
+                {
+                    int2 a = world.paths[i].path[j - 1], b = world.paths[i].path[j];
+                    if (a.x != b.x && a.y != b.y) continue;
+                    int2 side = a.x == b.x ? new int2(1, 0) : new int2(0, 1);
+                    foreach (int2 t in new[] { a + side, a - side })
+                        Assert.True(pathTiles.Contains(world.mapTiles[t.x + world.width * t.y]) || grid.TryGetCollision(t.x, t.y, out _), $"{t} beside path {i}");
+                }
+            }
             Assert.Contains(painted, tile => world.mapTiles[tile] == Tile("Planks"));
 
             Assert.NotEqual(0, world.removedWorldObjects.Count);

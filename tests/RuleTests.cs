@@ -91,6 +91,15 @@ namespace WorldGeneration.Tests
             Assert.False(a.InsideIsland(new float2(12, 16), true));
             Assert.False(a.InsideIsland(new float2(17, 17), true));
 
+            // A region sticking out beside a bridge is moved onto it, not away from it.
+            IslandCircle island = new IslandCircle(0, new float2(10, 10), 0, 5, 5, 1, -1, Allocator.Temp);
+            island.halfBridges.Add(new HalfBridge { angle = 0, startWidth = 1, endWidth = 1, length = 20 });
+            var region = new Rectangle(1, 16, 11, 1, 1, true, 0);
+            var none = new UnsafeNativeList<Rectangle>(Allocator.Temp);
+            Assert.True(SelectRegionsJob.CheckPosition(ref region, none, new WorldObjGrid(32, 32, Allocator.Temp), island, default));
+            Assert.True(island.InsideIsland(region.min, true) && island.InsideIsland(region.max, true));
+            island.Dispose();
+
             foreach (var c in new[] { a, touching, overlapping, apart }) c.Dispose();
         }
 
@@ -108,6 +117,8 @@ namespace WorldGeneration.Tests
             Assert.False(grid.CheckCollision(8, 6, 2, 2, GridObjectType.WorldObject, 3));
             Assert.True(grid.CheckCollision(9, 6, 2, 2, GridObjectType.WorldObject, 3));
             Assert.True(grid.CheckCollision(-1, 5, 2, 2, GridObjectType.WorldObject, 3));
+            grid.PlaceObject(0, 0, 1, 1, GridObjectType.WorldObject, 4, 7);
+            Assert.True(grid.CheckCollision(0, 0, 1, 1, GridObjectType.WorldObject, 5));
             Assert.False(grid.TryGetCollision(12, 1, out _));
             Assert.False(grid.TryGetCollision(2, 8, out _));
 
