@@ -203,7 +203,7 @@ namespace WorldGenerationExample
             return island;
         }
 
-        private static IslandSpawner Spawner(Island island, float x, float y, int min, int max, float minOffset, float maxOffset) =>
+        public static IslandSpawner Spawner(Island island, float x, float y, int min, int max, float minOffset, float maxOffset) =>
             new IslandSpawner
             {
                 island = island, spawnPosition = new Vector2(x, y), minCount = min, maxCount = max,

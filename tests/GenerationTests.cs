@@ -76,13 +76,9 @@ namespace WorldGeneration.Tests
 
             // A grandchild lies around its own parent, whose position is already a world position.
             var nested = ScriptableObject.CreateInstance<GeneratedWorld>();
-            IslandSpawner Spawner(string island, float offset) => new IslandSpawner
-            {
-                island = WorldDatabase.islandList.Find(i => i.name == island), spawnPosition = offset == 0 ? new Vector2(64, 48) : new Vector2(0, 0),
-                minCount = 1, maxCount = 1, minRandomOffset = offset, maxRandomOffset = offset, spawnProbability = 1, children = new List<IslandSpawner>(),
-            };
-            IslandSpawner root = Spawner("Home", 0), dunesSpawner = Spawner("Dunes", 30);
-            dunesSpawner.children.Add(Spawner("Dunes", 10));
+            Island homeIsland = WorldDatabase.islandList.Find(i => i.name == "Home"), dunesIsland = WorldDatabase.islandList.Find(i => i.name == "Dunes");
+            IslandSpawner root = ExampleContent.Spawner(homeIsland, 64, 48, 1, 1, 0, 0), dunesSpawner = ExampleContent.Spawner(dunesIsland, 0, 0, 1, 1, 30, 30);
+            dunesSpawner.children.Add(ExampleContent.Spawner(dunesIsland, 0, 0, 1, 1, 10, 10));
             root.children.Add(dunesSpawner);
             nested.islands.Add(root);
             var tree = new WorldStruct(nested, new int[0], 0, Allocator.Persistent);
