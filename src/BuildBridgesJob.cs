@@ -418,7 +418,7 @@ namespace ValdaLia {
         {
             if (x >= 0 && y >= 0 && x < world.width && y < world.height)
             {
-                if (mapArray[x + _width * y] == 0)
+                if (mapArray[x + _width * y] == WorldGenSettings.EMPTY_TILE)
                 {
                     mapArray[x + _width * y] = tile;
                     return true;

@@ -446,7 +446,7 @@ namespace ValdaLia
       var actualTile = _world.mapTiles[tile.y * _world.width + tile.x];
       // Tile id 0 is treated as void and takes priority over both grid objects and per-tile
       // weights.
-      if (actualTile == 0)
+      if (actualTile == WorldGenSettings.EMPTY_TILE)
       {
         // Void replaces all normal tiles
         cost = pathType.voidTilePathfindingWeight;
@@ -671,7 +671,7 @@ namespace ValdaLia
         if (IsVoidTile(tileOnGrid))
         {
           // A replacement id of 0 means nothing is placed on void, so the path leaves a gap there.
-          if (dist.voidReplacingTileId == 0)
+          if (dist.voidReplacingTileId == WorldGenSettings.EMPTY_TILE)
           {
             return;
           }
@@ -679,7 +679,7 @@ namespace ValdaLia
         }
         else if (IsWaterTile(tileOnGrid))
         {
-          if (dist.liquidReplacingTileId == 0)
+          if (dist.liquidReplacingTileId == WorldGenSettings.EMPTY_TILE)
           {
             return;
           }
@@ -802,7 +802,7 @@ namespace ValdaLia
 
       // A placement is tried at up to 24 random path tiles. If none fits, canPlace stays false and
       // the object is dropped.
-      for (int k = 0; k < 24; k++)
+      for (int k = 0; k < SelectObjectsJob.MAX_ITERATIONS; k++)
       {
         // Pick a random location from the filtered list
         obj = SelectObjectsJob.ChoosePosition(tileList, world, obj, ref random);
@@ -856,7 +856,7 @@ namespace ValdaLia
       }
 
       // Tile id 0 always counts as void, even when it is not in the configured list.
-      if (tile == 0)
+      if (tile == WorldGenSettings.EMPTY_TILE)
       {
         return true;
       }

@@ -186,7 +186,7 @@ namespace ValdaLia
 			else
 			{
 				// 0 means "no replacement" whenever the replace flag is off.
-				dist.voidReplacingTileId = 0;
+				dist.voidReplacingTileId = WorldGenSettings.EMPTY_TILE;
 			}
 
 			if (replacesLiquid)
@@ -195,7 +195,7 @@ namespace ValdaLia
 			}
 			else
 			{
-				dist.liquidReplacingTileId = 0;
+				dist.liquidReplacingTileId = WorldGenSettings.EMPTY_TILE;
 			}
 
 			return dist;

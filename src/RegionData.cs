@@ -66,7 +66,7 @@ namespace ValdaLia
 					{
 						Debug.LogError($"Could not get ID in Assets for tile {tb} in region {this}!");
 						// A tile that cannot be resolved is written as id 0.
-						structData.tiles[i] = 0;
+						structData.tiles[i] = WorldGenSettings.EMPTY_TILE;
 					}
 				}
 			}
@@ -92,7 +92,7 @@ namespace ValdaLia
 				int id = WorldDatabase.GetObjectId(wobj);
 
 				// -1 means the object is not registered in the world database.
-				if (id == -1)
+				if (id == WorldGenSettings.EMPTY_OBJECT)
 				{
 					Debug.LogError("Help! There's a missing prefab in the RegionData named: " + name, objects[i].gObj);
 					continue;

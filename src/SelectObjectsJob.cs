@@ -237,7 +237,7 @@ namespace ValdaLia
                 for (var k = r.y; k < r.y + r.height; k++)
                 {
                     // A tile value of 0 means empty ground.
-                    if (maparray[j + width * k] == 0)
+                    if (maparray[j + width * k] == WorldGenSettings.EMPTY_TILE)
                         return true;
                 }
             }

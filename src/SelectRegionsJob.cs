@@ -439,7 +439,7 @@ namespace ValdaLia
                     if (index < 0 || index >= worldStruct.mapTiles.Length)
                         continue;
                     // Zero tiles in a template leave the ground as it is.
-                    if (regionData.tiles[j] == 0)
+                    if (regionData.tiles[j] == WorldGenSettings.EMPTY_TILE)
                         continue;
                     PlaceTileInGrid(new int2(x, y), r, ref grid);
                     worldStruct.mapTiles[index] = regionData.tiles[j];

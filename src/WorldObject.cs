@@ -85,10 +85,10 @@ namespace ValdaLia
                 }
                 else
                 {
-                    variationArray[i + offset] = -1;
+                    variationArray[i + offset] = WorldGenSettings.EMPTY_OBJECT;
                 }
             }
-            int tileID = 0;
+            int tileID = WorldGenSettings.EMPTY_TILE;
             
             // Tile ids are looked up only in play mode; in the editor the ground tile id stays 0.
             if (overwriteGround && Application.isPlaying)
@@ -96,7 +96,7 @@ namespace ValdaLia
                 if (groundTile != null && Assets<TileBase>.TryGet(groundTile, out var tileInfo))
                     tileID = tileInfo.id;
                 else
-                    tileID = 0; // Ensure that we have SOME replacement ground tile even if the one intended was somehow not valid
+                    tileID = WorldGenSettings.EMPTY_TILE; // Ensure that we have SOME replacement ground tile even if the one intended was somehow not valid
                     
             }
 
@@ -107,7 +107,7 @@ namespace ValdaLia
                 Debug.LogError("World Object: " + name + " has no variants to select from!");
             }
 
-            int bannedTileId = 0;
+            int bannedTileId = WorldGenSettings.EMPTY_TILE;
             // bannedTiles must not be null, because its Length is read here.
             var bannedTileArray =
                 new UnsafeNativeArray<int>(bannedTiles.Length, allocator, NativeArrayOptions.ClearMemory);
@@ -122,7 +122,7 @@ namespace ValdaLia
                     if (bannedTile != null && Assets<TileBase>.TryGet(bannedTile, out var tileInfo))
                         bannedTileId = tileInfo.id;
                     else
-                        bannedTileId = 0; // Ensure that we have SOME replacement ground tile even if the one intended was somehow not valid
+                        bannedTileId = WorldGenSettings.EMPTY_TILE; // Ensure that we have SOME replacement ground tile even if the one intended was somehow not valid
                 }
 
                 bannedTileArray[i] = bannedTileId;

@@ -235,7 +235,7 @@ namespace ValdaLia.Tools
             if (!_objectIds.TryGetValue(worldObject, out int id))
             {
                 Debug.LogError($"Missing an id for object: {worldObject.name}");
-                return -1;
+                return WorldGenSettings.EMPTY_OBJECT;
             }
             return id;
         }
@@ -245,7 +245,7 @@ namespace ValdaLia.Tools
             if (!_pathAnchorIds.TryGetValue(pathAnchor, out int id))
             {
                 Debug.LogError($"Missing an id for object: {pathAnchor.name}");
-                return -1;
+                return WorldGenSettings.INVALID_PATH_ANCHOR;
             }
 
             return id;
