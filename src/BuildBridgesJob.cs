@@ -213,7 +213,7 @@ namespace ValdaLia {
             halfB.endWidth = halfA.endWidth;
             halfB.length = (1 - middlePoint) * dist; // Inverse length of first half
 
-            int2 startTile; ;//First isalnd position
+            int2 startTile; //First island position
             startTile.x = (int)floor(islandA.position.x);
             startTile.y = (int)floor(islandA.position.y);
 
@@ -237,7 +237,7 @@ namespace ValdaLia {
             float x2 = (endTile.y - startTile.y) / generalMagnitude;
 
             float2 normal;
-            normal.x = -(generalY);
+            normal.x = -generalY;
             normal.y = generalX;
 
 
@@ -366,9 +366,8 @@ namespace ValdaLia {
             float endLocalOffset = (endRadius - endRadius * isl.falloffRadius) / 2;
             float fEndRadius = endLocalOffset / endRadius;
             float tEndRadius = 1 - fEndRadius;
-            float maskThreshold = fEndRadius;
 
-            if (pRatio > maskThreshold && pRatio < tEndRadius)
+            if (pRatio > fEndRadius && pRatio < tEndRadius)
             {
                 return true;
             }
@@ -378,8 +377,7 @@ namespace ValdaLia {
             // stay.
             float maskRatio = (fEndRadius - (0.5f - abs(pRatio - 0.5f))) / fEndRadius;
 
-            bool returnValue = SelectGroundJob.GetClampedPerlin(tilePosForPerlin) - maskRatio > 0;
-            return returnValue;
+            return SelectGroundJob.GetClampedPerlin(tilePosForPerlin) - maskRatio > 0;
         }
 
         /// <summary>

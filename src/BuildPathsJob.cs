@@ -344,22 +344,16 @@ namespace ValdaLia
         }
       }
 
-      bool result = false;
-      {
-        var outPath = ReconstructPath(cameFrom, closest, Allocator.Persistent);
-        queue.Dispose();
-        cameFrom.Dispose();
+      var outPath = ReconstructPath(cameFrom, closest, Allocator.Persistent);
+      queue.Dispose();
+      cameFrom.Dispose();
 
-        // Fill in path with found path
-        path.path = outPath;
-        path.totalCost = closestCost;
-        path.reachedEnd = closest.Equals(end);
+      // Fill in path with found path
+      path.path = outPath;
+      path.totalCost = closestCost;
+      path.reachedEnd = closest.Equals(end);
 
-        // Return success
-        result = true;
-      }
-
-      return result;
+      return true;
     }
 
     private UnsafeNativeArray<int2> ReconstructPath(UnsafeNativeHashMap<int2, int2> closed, int2 closest, Allocator allocator)
@@ -368,7 +362,6 @@ namespace ValdaLia
       path.Add(closest);
 
       var current = closest;
-      var steps = 0;
       while (true)
       {
         var next = closed[current];
@@ -381,7 +374,6 @@ namespace ValdaLia
 
         path.Add(next);
         current = next;
-        steps++;
       }
 
       var outPath = new UnsafeNativeArray<int2>(path.Length, allocator);
@@ -657,7 +649,7 @@ namespace ValdaLia
       }
 
       // Perlin noise creates density in the center of paths
-      float value = Perlin((float2) location, pathDistanceRatio, pathType.perlinWeightForDistanceFromCenter, pathType.perlinScale, _world.perlinOffset);
+      float value = Perlin(location, pathDistanceRatio, pathType.perlinWeightForDistanceFromCenter, pathType.perlinScale, _world.perlinOffset);
 
       // See if we can sample any tiles in the list of distributions
       if (TrySamplePathTileDistribution(pathType, value, out int index))
@@ -689,8 +681,7 @@ namespace ValdaLia
         // Place the path tile now
         _world.mapTiles[location.y * _world.width + location.x] = tileToPlace;
         // Add this to our list for object placement later
-        var tileIndex = location.x + location.y * _world.width;
-        list.Add(tileIndex);
+        list.Add(location.x + location.y * _world.width);
 
         // Ensure we update the cache, for every path type
         for (int t = 0; t < _world.pathTypeArray.Length; t++)
@@ -708,10 +699,9 @@ namespace ValdaLia
     {
       var pathType = _world.pathTypeArray[path.pathTypeId];
       // Place tile objects
-      for (int tileTypes = 0; tileTypes < pathType.pathTileDistribution.Length; tileTypes++)
+      for (int distributionIndex = 0; distributionIndex < pathType.pathTileDistribution.Length; distributionIndex++)
       {
-        PathTileDistributionStruct dist = pathType.pathTileDistribution[tileTypes];
-        PlacePathObjectsForDistribution(dist, path, tileTypes);
+        PlacePathObjectsForDistribution(pathType.pathTileDistribution[distributionIndex], path, distributionIndex);
       }
     }
 
@@ -729,9 +719,8 @@ namespace ValdaLia
       // Object density is based on:
       // - distribution object density
       // - dice rolls based on prefab object density
-      float density = distribution.objectDensity;
       // Total desired tiles to place
-      int tilesToPlace = (int) math.floor(tileList.Length * density);
+      int tilesToPlace = (int) math.floor(tileList.Length * distribution.objectDensity);
       // How much of the desired tiles to place, the object should fill up
       float objectDensityFactor = 0;
       for (int i = 0; i < distribution.objects.Length; i++)
@@ -748,7 +737,7 @@ namespace ValdaLia
       for (int i = 0; i < distribution.objects.Length; i++)
       {
         var p = distribution.objects[i];
-        var worldObj = _world.GetObject(distribution.objects[i].worldObjId);
+        var worldObj = _world.GetObject(p.worldObjId);
         
         if (p.density <= 0)
         {

@@ -168,8 +168,7 @@ namespace ValdaLia
             {
                 if (objectLimiters[i].VerifyIntegrity(this))
                 {
-                    IslandRegionLimiterStruct irls = new IslandRegionLimiterStruct(objectLimiters[i], allocator);
-                    islandStruct.objectLimiters.Add(irls);
+                    islandStruct.objectLimiters.Add(new IslandRegionLimiterStruct(objectLimiters[i], allocator));
                 }
             }
 

@@ -48,7 +48,7 @@ namespace ValdaLia {
                 for ( var i = 0; i < islandSpawner.island.fragmentsThatUnlock.Length; ++i ) {
                     var fragmentArray = islandSpawner.island.fragmentsThatUnlock[i].fragmentArray;
                     // Each inner array is allocated separately and freed one by one in Dispose.
-                    var uNativeArray = new UnsafeNativeArray<int>(fragmentArray.Length, allocator);
+                    var fragmentIds = new UnsafeNativeArray<int>(fragmentArray.Length, allocator);
 
                     for ( var j = 0; j < fragmentArray.Length; ++j ) {
                         var worldFragment = fragmentArray[j];
@@ -58,11 +58,10 @@ namespace ValdaLia {
                             Debug.LogError($"Fragment index {j} in unlock list for island {islandSpawner.island} is missing!", islandSpawner.island);
                             continue;
                         }
-                        var fragmentId = worldFragment.GetID();
-                        uNativeArray[j] = fragmentId;
+                        fragmentIds[j] = worldFragment.GetID();
                     }
 
-                    worldFragmentsUnlockArray[i] = uNativeArray;
+                    worldFragmentsUnlockArray[i] = fragmentIds;
                 }
             } else {
                 // Empty outer arrays are still allocated so Dispose and GetChecksum need no
@@ -81,7 +80,7 @@ namespace ValdaLia {
 
                 for ( var i = 0; i < islandSpawner.island.fragmentsThatLock.Length; ++i ) {
                     var fragmentArray = islandSpawner.island.fragmentsThatLock[i].fragmentArray;
-                    var l_UNativeArray = new UnsafeNativeArray<int>(fragmentArray.Length, allocator);
+                    var fragmentIds = new UnsafeNativeArray<int>(fragmentArray.Length, allocator);
 
                     for ( var j = 0; j < fragmentArray.Length; ++j ) {
                         var worldFragment = fragmentArray[j];
@@ -89,11 +88,10 @@ namespace ValdaLia {
                             Debug.LogError($"Fragment index {j} in lock list for island {islandSpawner.island} is missing!", islandSpawner.island);
                             continue;
                         }
-                        var fragmentId = worldFragment.GetID();
-                        l_UNativeArray[j] = fragmentId;
+                        fragmentIds[j] = worldFragment.GetID();
                     }
 
-                    worldFragmentsLockArray[i] = l_UNativeArray;
+                    worldFragmentsLockArray[i] = fragmentIds;
                 }
             } else {
                 worldFragmentsLockArray =

@@ -397,10 +397,10 @@ namespace ValdaLia
             // Setting  a to our newly calculated distance and c to the target distance we wish to accomplish
             // This allows us to find the length of the side opposite (that is, semi-parallel with the plane) to our original
             // point to the plane
-            double b = math.sqrt(targetDistance * targetDistance - dist * dist);
+            float b = math.sqrt(targetDistance * targetDistance - dist * dist);
 
             // Using this new distance, we simply move along the plane until we have it a distance away
-            return (nearestP + heading * (float)b);
+            return (nearestP + heading * b);
         }
     }
 }

@@ -85,19 +85,18 @@ namespace ValdaLia
                     {
                         //create new float2 random offset so that the islands are not ON TOP of their parents
                         IslandStruct island = world.GetIsland(spawner.islandID);
-                        IslandSpawnerStruct spawnerAtI = world.islands[a];
 
                         //Random offset.
                         float2 offset = new float2(random.NextFloat(-0.5f, 0.5f), random.NextFloat(-0.5f, 0.5f));
-                        float minRandomOffset = spawnerAtI.minRandomOffset;
-                        float maxRandomOffset = spawnerAtI.maxRandomOffset;
+                        float minRandomOffset = spawner.minRandomOffset;
+                        float maxRandomOffset = spawner.maxRandomOffset;
                         // Magnitude is spread evenly between the min and max offset, e.g. min 4,
                         // max 10 and a draw of 0.5 give 7.
                         float offsetMag = minRandomOffset + random.NextFloat(1) * (maxRandomOffset - minRandomOffset);
                         offset = math.normalize(offset) * offsetMag;
 
                         //test position of the islands
-                        float2 position = spawnerAtI.spawnPosition + offset;
+                        float2 position = spawner.spawnPosition + offset;
 
                         //This is the true position of the island (makes islands w parent possible)
                         float2 truePosition = GetWorldPosition(position, parentCircleIndex);
@@ -123,16 +122,13 @@ namespace ValdaLia
                         for (int d = 0; d < island.objectLimiters.Length; d++)
                         {
                             int id = island.objectLimiters[d].id;
-                            UnsafeNativeHashMap<int, LimitedRegionPopulator> hashMap = world.limitedRegionPopulator;
-
                             LimitedRegionPopulator r;
                             // Limiters with no matching populator in the world are skipped
                             // silently.
-                            if (hashMap.TryGetValue(id, out r))
+                            if (world.limitedRegionPopulator.TryGetValue(id, out r))
                             {
 
-                                IslandPopulator populator;
-                                populator = new IslandPopulator();
+                                IslandPopulator populator = new IslandPopulator();
                                 // Stores the circle's list index, which stays valid because
                                 // PackIslandJob sorts circles back by id.
                                 populator.id = circleArrayIndex;
@@ -170,8 +166,7 @@ namespace ValdaLia
             //the parent circle already holds its world position, so only the direct parent's position is added
             if (parentCircleIndex != -1)
             {
-                IslandCircle cand = world.circles[parentCircleIndex];
-                pos += cand.position;
+                pos += world.circles[parentCircleIndex].position;
             }
             return pos;
         }

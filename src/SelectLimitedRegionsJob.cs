@@ -82,7 +82,7 @@ namespace ValdaLia
 
                 // NextInt excludes the upper bound, so max itself is never drawn; min 2 and max 4
                 // gives 2 or 3. If max equals min the result is min.
-                var numberOfRegionsToSpawn = _random.NextInt((int)lrp.min, (int)lrp.max);
+                var numberOfRegionsToSpawn = _random.NextInt(lrp.min, lrp.max);
                 var regionSelection = 0;
                 while (numberOfAddedRegions < numberOfRegionsToSpawn)
                 {

@@ -52,10 +52,9 @@ namespace ValdaLia
 
         private void SelectObjects(BiomePaletteStruct biomePalette, IslandStruct island, IslandCircle islandCircle, UnsafeNativeArray<int> maparray)
         {
-            var amountOf10x10UnreservedSpaces = biomePalette.objectDensity;
             // Only area not taken by regions is filled. Area 500, region area 100 and density 0.05
             // give 20 spaces.
-            var amountOfUnreservedSpaces = (int)floor((islandCircle.area - islandCircle.regionArea) * amountOf10x10UnreservedSpaces);
+            var amountOfUnreservedSpaces = (int)floor((islandCircle.area - islandCircle.regionArea) * biomePalette.objectDensity);
             var totalDensity = 0f;
             for (var i = 0; i < biomePalette.objects.Length; i++)
             {
@@ -68,7 +67,7 @@ namespace ValdaLia
             for (var i = 0; i < biomePalette.objects.Length; i++)
             {
                 ObjectDistributionStruct obj = biomePalette.objects[i];
-                WorldObjectStruct worldObj = world.GetObject(biomePalette.objects[i].worldObjId);
+                WorldObjectStruct worldObj = world.GetObject(obj.worldObjId);
                 // Objects with no density use a random fixed count instead of a share of the free
                 // area.
                 if (obj.density <= 0)

@@ -146,8 +146,7 @@ namespace ValdaLia
                     RegionDataStruct regionDat = worldStruct.GetRegion(region.regionIDs[selectRegion]);
                     if (CreateRegion(rectangles, grid, ref islandCircle, isl, worldStruct, regionDat, region.priority))
                     {
-                        var regionArea = regionDat.width * regionDat.height;
-                        area += regionArea;
+                        area += regionDat.width * regionDat.height;
                     }
 
                     selectRegion += 1;
@@ -298,8 +297,7 @@ namespace ValdaLia
 
             // The move equals the overshoot, so the corner lands on the circle edge; rounding can
             // leave it a tile off.
-            var translation2 = normalize(vectorBetween) * distance;
-            return Translate(r, translation2);
+            return Translate(r, normalize(vectorBetween) * distance);
         }
 
         private static Rectangle Translate(Rectangle r, float2 translation)
@@ -399,8 +397,7 @@ namespace ValdaLia
                 RegionDataStruct regionData = worldStruct.GetRegion(r.dataId);
                 for (var j = 0; j < regionData.objects.Length; j += 1)
                 {
-                    var objId = regionData.objects[j].id;
-                    WorldObjectStruct worldObj = worldStruct.GetObject(objId);
+                    WorldObjectStruct worldObj = worldStruct.GetObject(regionData.objects[j].id);
                     // Each region object rolls for spawn separately, so a region may hold fewer
                     // objects than its template.
                     if (!worldObj.RollDiceForSpawn(ref _random))

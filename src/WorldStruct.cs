@@ -78,8 +78,7 @@ namespace ValdaLia {
             worldObjects = new UnsafeNativeList<Rectangle>(allocator);
             removedWorldObjects = new UnsafeNativeHashSet<int>(0, allocator);
             objectGrid = new UnsafeNativeItem<WorldObjGrid>(allocator, NativeArrayOptions.ClearMemory);
-            WorldObjGrid grid = new WorldObjGrid(width, height, allocator);
-            objectGrid.SetValue(grid);
+            objectGrid.SetValue(new WorldObjGrid(width, height, allocator));
             // Parents are stored before their children, depth first; each entry keeps its parent
             // index, and roots use -1.
             islands = FlattenIslands(world.islands, allocator);
@@ -221,8 +220,7 @@ namespace ValdaLia {
             islands.Dispose();
             mapTiles.Dispose();
             // The grid owns its own memory, so it is freed before its holder.
-            WorldObjGrid grid = objectGrid.GetValue();
-            grid.Dispose();
+            objectGrid.GetValue().Dispose();
             objectGrid.Dispose();
             worldObjects.Dispose();
             removedWorldObjects.Dispose();
