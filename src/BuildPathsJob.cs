@@ -34,16 +34,16 @@ namespace ValdaLia
 
     private struct SortByDistanceToAnchor : System.Collections.Generic.IComparer<PlacedPathAnchor>
     {
-      private PlacedPathAnchor _comparer;
+      private PlacedPathAnchor _anchor;
 
-      public SortByDistanceToAnchor(PlacedPathAnchor comparer)
+      public SortByDistanceToAnchor(PlacedPathAnchor anchor)
       {
-        _comparer = comparer;
+        _anchor = anchor;
       }
 
       public int Compare(PlacedPathAnchor a, PlacedPathAnchor b)
       {
-        return math.distancesq(a.location, _comparer.location).CompareTo(math.distancesq(b.location, _comparer.location));
+        return math.distancesq(a.location, _anchor.location).CompareTo(math.distancesq(b.location, _anchor.location));
       }
     }
 
@@ -101,13 +101,13 @@ namespace ValdaLia
       _waterTileIds = new NativeArray<int>(WorldGenSettings.instance.waterTiles.Length, allocator);
       for (int i = 0; i < WorldGenSettings.instance.waterTiles.Length; i++)
       {
-        _waterTileIds[i] = WorldDatabase.GetTileById(WorldGenSettings.instance.waterTiles[i]);
+        _waterTileIds[i] = WorldDatabase.GetTileId(WorldGenSettings.instance.waterTiles[i]);
       }
 
       _voidTileIds = new NativeArray<int>(WorldGenSettings.instance.voidTiles.Length, allocator);
       for (int i = 0; i < WorldGenSettings.instance.voidTiles.Length; i++)
       {
-        _voidTileIds[i] = WorldDatabase.GetTileById(WorldGenSettings.instance.voidTiles[i]);
+        _voidTileIds[i] = WorldDatabase.GetTileId(WorldGenSettings.instance.voidTiles[i]);
       }
 
       _doNotReplaceTiles = new NativeHashSet<int2>(128, allocator);
@@ -153,13 +153,13 @@ namespace ValdaLia
           continue;
         }
 
-        var world = _world.worldObjectArray[rect.dataId];
-        if (world.pathAnchorId >= 0)
+        var worldObj = _world.worldObjectArray[rect.dataId];
+        if (worldObj.pathAnchorId >= 0)
         {
           _world.placedPathAnchors.Add(new PlacedPathAnchor
           {
             id = _world.placedPathAnchors.Length,
-            pathAnchorId = world.pathAnchorId,
+            pathAnchorId = worldObj.pathAnchorId,
             location = rect.center,
             connections = new UnsafeNativeList<int>(Allocator.Persistent)
           });
@@ -356,7 +356,7 @@ namespace ValdaLia
       return true;
     }
 
-    private UnsafeNativeArray<int2> ReconstructPath(UnsafeNativeHashMap<int2, int2> closed, int2 closest, Allocator allocator)
+    private UnsafeNativeArray<int2> ReconstructPath(UnsafeNativeHashMap<int2, int2> cameFrom, int2 closest, Allocator allocator)
     {
       var path = new NativeList<int2>(Allocator.Temp);
       path.Add(closest);
@@ -364,7 +364,7 @@ namespace ValdaLia
       var current = closest;
       while (true)
       {
-        var next = closed[current];
+        var next = cameFrom[current];
 
         // Got to the start
         if (next.Equals(current))
@@ -393,21 +393,21 @@ namespace ValdaLia
     {
       // The half-width is rounded down. A width of 3 gives 1, so costs are averaged over a 3x3
       // block; a width of 4 gives 2, a 5x5 block.
-      var width = (int) math.floor(pathType.width / 2f);
+      var halfWidth = (int) math.floor(pathType.width / 2f);
       var distance = math.distance(currentTile, neighborTile);
 
       var cacheKey = new TileAndPathType(neighborTile, pathType.id);
       float avgCost = 0;
       // Average cost of all the tiles to fill all the width the path needs to have
-      for (int wx = -width; wx <= width; wx++)
+      for (int wx = -halfWidth; wx <= halfWidth; wx++)
       {
-        for (int wy = -width; wy <= width; wy++)
+        for (int wy = -halfWidth; wy <= halfWidth; wy++)
         {
           avgCost += GetTileCost(neighborTile + new int2(wx, wy), pathType);
         }
       }
       // Divides by the number of sampled tiles. With a half-width of 1 that is 9.
-      avgCost /= (width * 2 + 1) * (width * 2 + 1);
+      avgCost /= (halfWidth * 2 + 1) * (halfWidth * 2 + 1);
 
       // This stores the latest average for the tile and path type, and Execute copies these values
       // into the world's pathCostCache.
@@ -612,13 +612,13 @@ namespace ValdaLia
     {
       // Calculate a ratio of how the distance from the center of a path changes from the start to the end.
       // Is generic so that this can be calculated for multiple lines with the same end reference
-      var lineNormal = math.normalize(end - start);
+      var lineDirection = math.normalize(end - start);
       var ptLine = location - start;
-      var distToStartAlongLine = math.dot(lineNormal, ptLine) * lineNormal;
-      var distToEnd = math.distance(distToStartAlongLine, ptLine);
+      var projectionOnLine = math.dot(lineDirection, ptLine) * lineDirection;
+      var distFromCenterLine = math.distance(projectionOnLine, ptLine);
       // The result is 0 on the centre line and 1 at half the path width. It can go above 1 outside
       // the path.
-      return distToEnd / (maxWidth / 2f);
+      return distFromCenterLine / (maxWidth / 2f);
     }
 
     public void PlaceSinglePathTile(Path path, int2 location, float pathDistanceRatio, PathTypeStruct pathType)
@@ -891,12 +891,12 @@ namespace ValdaLia
 
     private float Perlin(float2 pos, float pRatio, Curve pRatioCurve, float pScale, float offset)
     {
-      // pRatio is based on the ratio as measured from the starting anchor to the end anchor
+      // pRatio is the distance from the path's centre line, as a share of half its width
       pRatio = pRatioCurve.Evaluate(pRatio);
 
-      var seed = new float2(offset + pos.x * pScale, offset + pos.y * pScale);
+      var samplePos = new float2(offset + pos.x * pScale, offset + pos.y * pScale);
       // This gets the value of perlin noise in two directions from the existing point we're evaluating
-      float newValue = SelectGroundJob.GetClampedPerlin(seed);
+      float newValue = SelectGroundJob.GetClampedPerlin(samplePos);
       // The distance ratio, shaped by the curve, scales the noise down from full strength, so a
       // ratio of 0 gives 0.
       return math.lerp(0, newValue, pRatio);

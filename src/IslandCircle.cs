@@ -218,10 +218,10 @@ namespace ValdaLia
         /// <returns></returns>
         public bool Intersects(IslandCircle c)
         {
-            float radius = collisionRadius + c.collisionRadius;
-            float check = math.lengthsq(c.position - position);
+            float sumOfRadii = collisionRadius + c.collisionRadius;
+            float distanceSq = math.lengthsq(c.position - position);
             // Strict less-than minus the margin means circles that exactly touch do not intersect.
-            return check < (radius * radius - MARGIN_OF_ERROR);
+            return distanceSq < (sumOfRadii * sumOfRadii - MARGIN_OF_ERROR);
         }
 
         public static bool operator ==(IslandCircle c1, IslandCircle c2) => c1.Equals(c2);
@@ -237,9 +237,9 @@ namespace ValdaLia
             {
                 return false;
             }
-            else if (obj is IslandCircle _cast)
+            else if (obj is IslandCircle other)
             {
-                return Equals(_cast);
+                return Equals(other);
             }
             else
             {

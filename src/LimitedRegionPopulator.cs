@@ -37,14 +37,14 @@ namespace ValdaLia
                     // A null fragmentArray or a null fragment inside it throws here, because
                     // neither is checked.
                     WorldFragment[] fragmentArray = objLimiter.fragmentsThatUnlock[i].fragmentArray;
-                    UnsafeNativeArray<int> islandIdArray = new UnsafeNativeArray<int>(fragmentArray.Length, allocator, NativeArrayOptions.ClearMemory);
+                    UnsafeNativeArray<int> fragmentIds = new UnsafeNativeArray<int>(fragmentArray.Length, allocator, NativeArrayOptions.ClearMemory);
                     for (int j = 0; j < fragmentArray.Length; j++)
                     {
                         // Fragment ids come from WorldDatabase and are only valid after
                         // PopulateDatabase has run.
-                        islandIdArray[j] = fragmentArray[j].GetID();
+                        fragmentIds[j] = fragmentArray[j].GetID();
                     }
-                    fragmentsThatUnlock[i] = islandIdArray;
+                    fragmentsThatUnlock[i] = fragmentIds;
                 }
             }
             else
@@ -58,12 +58,12 @@ namespace ValdaLia
                 for (int i = 0; i < objLimiter.fragmentsThatLock.Length; i++)
                 {
                     WorldFragment[] fragmentArray = objLimiter.fragmentsThatLock[i].fragmentArray;
-                    UnsafeNativeArray<int> islandIdArray = new UnsafeNativeArray<int>(fragmentArray.Length, allocator, NativeArrayOptions.ClearMemory);
+                    UnsafeNativeArray<int> fragmentIds = new UnsafeNativeArray<int>(fragmentArray.Length, allocator, NativeArrayOptions.ClearMemory);
                     for (int j = 0; j < fragmentArray.Length; j++)
                     {
-                        islandIdArray[j] = fragmentArray[j].GetID();
+                        fragmentIds[j] = fragmentArray[j].GetID();
                     }
-                    fragmentsThatLock[i] = islandIdArray;
+                    fragmentsThatLock[i] = fragmentIds;
                 }
             }
             else

@@ -53,7 +53,7 @@ namespace ValdaLia
             {
                 // Set whenever any pair still overlaps; a whole pass without overlaps ends the
                 // loop early.
-                bool comparisons = false;
+                bool anyOverlap = false;
                 for (int i = 0; i < circles.Length; i++)
                 {
                     IslandCircle circleAtI = circles[i];
@@ -75,25 +75,25 @@ namespace ValdaLia
                         }
 
 
-                        comparisons = true;
+                        anyOverlap = true;
 
-                        float newX = circleAtJ.x - circleAtI.x;
-                        float newY = circleAtJ.y - circleAtI.y;
+                        float dx = circleAtJ.x - circleAtI.x;
+                        float dy = circleAtJ.y - circleAtI.y;
                         float sumOfRadii = circleAtI.collisionRadius + circleAtJ.collisionRadius;
-                        float sqrDst = newX * newX + newY * newY;
+                        float sqrDst = dx * dx + dy * dy;
 
                         //The circles are overlaping completly, move to a random direction
-                        if (newX == 0 && newY == 0)
+                        if (dx == 0 && dy == 0)
                         {
                             // Circles with the same centre have no direction between them, so a
                             // random one is used. NextFloat gives values in [0, 1), so the push
                             // always points into the positive quadrant.
-                            newX = random.NextFloat();
-                            newY = random.NextFloat();
+                            dx = random.NextFloat();
+                            dy = random.NextFloat();
                         }
 
 
-                        float2 displacementVector = new float2(newX, newY);
+                        float2 displacementVector = new float2(dx, dy);
 
                         displacementVector = math.normalize(displacementVector);
                         // Each circle moves half of the overlap, e.g. radii 3 and 2 at distance 4
@@ -118,8 +118,8 @@ namespace ValdaLia
                     circles[i] = CheckBorder(circleAtI, min, max);
                 }
 
-                //Repeat this operation until there hase been no comparisons or the iterations have run out.
-                if (!comparisons)
+                //Repeat this operation until there has been no overlap or the iterations have run out.
+                if (!anyOverlap)
                 {
                     break;
                 }

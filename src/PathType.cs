@@ -127,7 +127,7 @@ namespace ValdaLia
 		{
 			return new PathfindingWeightStruct()
 			{
-				tileId = WorldDatabase.GetTileById(tile),
+				tileId = WorldDatabase.GetTileId(tile),
 				weight = weight
 			};
 		}
@@ -177,11 +177,11 @@ namespace ValdaLia
 					new UnsafeNativeArray<ObjectDistributionStruct>(0, allocator);
 			}
 			
-			dist.tileId = WorldDatabase.GetTileById(tile);
+			dist.tileId = WorldDatabase.GetTileId(tile);
 
 			if (replacesVoid)
 			{
-				dist.voidReplacingTileId = WorldDatabase.GetTileById(voidReplacingTile);
+				dist.voidReplacingTileId = WorldDatabase.GetTileId(voidReplacingTile);
 			}
 			else
 			{
@@ -191,7 +191,7 @@ namespace ValdaLia
 
 			if (replacesLiquid)
 			{
-				dist.liquidReplacingTileId = WorldDatabase.GetTileById(liquidReplacingTile);
+				dist.liquidReplacingTileId = WorldDatabase.GetTileId(liquidReplacingTile);
 			}
 			else
 			{

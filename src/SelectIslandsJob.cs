@@ -50,16 +50,16 @@ namespace ValdaLia
                     continue;
 
                 bool hasParent = spawner.parentIndex >= 0;
-                UnsafeNativeList<int> parentIndex = default;
+                UnsafeNativeList<int> parentCircleIndices = default;
                 // A parent spawner that did not spawn, or that comes later in the array, gives 0,
                 // so its children are skipped.
                 int parentCount;
 
                 if (hasParent)
                 {
-                    if (parents.TryGetValue(spawner.parentIndex, out parentIndex))
+                    if (parents.TryGetValue(spawner.parentIndex, out parentCircleIndices))
                         //hashmap len indicates number of parent ie spawned islands based on how many they want per island
-                        parentCount = parentIndex.Length;
+                        parentCount = parentCircleIndices.Length;
                     else
                         parentCount = 0;
                 }
@@ -76,7 +76,7 @@ namespace ValdaLia
 
 
                     //if the spawner has a parent, we grab the parent circle index ELSE if NOT (if the spawner is spawning a parent itself) we set index to -1
-                    int parentCircleIndex = hasParent ? parentIndex[b] : -1;
+                    int parentCircleIndex = hasParent ? parentCircleIndices[b] : -1;
 
                     //get amount of islands to spawn based on MIN and MAX
                     int amount = random.NextInt(spawner.minCount, spawner.maxCount + 1);
@@ -122,10 +122,10 @@ namespace ValdaLia
                         for (int d = 0; d < island.objectLimiters.Length; d++)
                         {
                             int id = island.objectLimiters[d].id;
-                            LimitedRegionPopulator r;
+                            LimitedRegionPopulator regionPopulator;
                             // Limiters with no matching populator in the world are skipped
                             // silently.
-                            if (world.limitedRegionPopulator.TryGetValue(id, out r))
+                            if (world.limitedRegionPopulator.TryGetValue(id, out regionPopulator))
                             {
 
                                 IslandPopulator populator = new IslandPopulator();
@@ -133,7 +133,7 @@ namespace ValdaLia
                                 // PackIslandJob sorts circles back by id.
                                 populator.id = circleArrayIndex;
                                 populator.max = island.objectLimiters[d].max;
-                                r.availableIslands.Add(populator);
+                                regionPopulator.availableIslands.Add(populator);
                             }
                         }
                     }
@@ -143,15 +143,15 @@ namespace ValdaLia
                 parents.Add(a, indices);
 
             }
-            NativeArray<UnsafeNativeList<int>> unsafeNativeList = parents.GetValueArray(Unity.Collections.Allocator.Temp);
+            NativeArray<UnsafeNativeList<int>> indexLists = parents.GetValueArray(Unity.Collections.Allocator.Temp);
 
-            for (int i = 0; i < unsafeNativeList.Length; i++)
+            for (int i = 0; i < indexLists.Length; i++)
             {
                 // Only the index lists are freed here; the circles themselves stay in the world.
-                unsafeNativeList[i].Dispose();
+                indexLists[i].Dispose();
             }
 
-            unsafeNativeList.Dispose();
+            indexLists.Dispose();
             parents.Dispose();
         }
         /// <summary>

@@ -38,27 +38,27 @@ namespace ValdaLia
             world.mapTiles = _mapArray;
         }
 
-        private void Populate(UnsafeNativeHashMap<int, LimitedRegionPopulator> hashMap)
+        private void Populate(UnsafeNativeHashMap<int, LimitedRegionPopulator> populators)
         {
-            var regionIDs = hashMap.GetKeyArray(Allocator.Temp);
-            for (var i = 0; i < regionIDs.Length; i++)
+            var regionGroupIds = populators.GetKeyArray(Allocator.Temp);
+            for (var i = 0; i < regionGroupIds.Length; i++)
             {
-                LimitedRegionPopulator lrp = hashMap[regionIDs[i]];
+                LimitedRegionPopulator populator = populators[regionGroupIds[i]];
 
                 // A region is skipped if any locking fragment applies, or if its unlocking
                 // fragments are not satisfied.
-                if (WorldGenUtilities.IsLocked(world, lrp.fragmentsThatLock))
+                if (WorldGenUtilities.IsLocked(world, populator.fragmentsThatLock))
                     continue;
 
-                if (!WorldGenUtilities.IsUnlocked(world, lrp.fragmentsThatUnlock))
+                if (!WorldGenUtilities.IsUnlocked(world, populator.fragmentsThatUnlock))
                     continue;
 
                 // Chance is compared against a roll in [0,1), so a chance of 1 always passes and 0
                 // never does.
-                if (_random.NextFloat() > lrp.chance)
+                if (_random.NextFloat() > populator.chance)
                     continue;
 
-                var regionGroup = world.GetRegionGroup(regionIDs[i]);
+                var regionGroup = world.GetRegionGroup(regionGroupIds[i]);
 
                 var regionIds = new UnsafeNativeList<int>(regionGroup.regionIds.Length, Allocator.Temp);
                 for (var j = 0; j < regionGroup.regionIds.Length; j++)
@@ -68,7 +68,7 @@ namespace ValdaLia
 
                 var numberOfAddedRegions = 0;
                 var islandSelection = 0;
-                var availableIslands = lrp.availableIslands;
+                var availableIslands = populator.availableIslands;
                 var hadIslands = availableIslands.Length > 0;
                 // The island order is shuffled first; the blocked list below is built from this
                 // shuffled order.
@@ -82,7 +82,7 @@ namespace ValdaLia
 
                 // NextInt excludes the upper bound, so max itself is never drawn; min 2 and max 4
                 // gives 2 or 3. If max equals min the result is min.
-                var numberOfRegionsToSpawn = _random.NextInt(lrp.min, lrp.max);
+                var numberOfRegionsToSpawn = _random.NextInt(populator.min, populator.max);
                 var regionSelection = 0;
                 while (numberOfAddedRegions < numberOfRegionsToSpawn)
                 {
@@ -98,7 +98,7 @@ namespace ValdaLia
                             var blockedIslandIdsCopy = new UnsafeNativeArray<int>(blockedIslandIds.Length, Allocator.Persistent, NativeArrayOptions.ClearMemory);
                             blockedIslandIdsCopy.CopyFrom(blockedIslandIds);
                             world.failedLimitedRegions.Add(new FailedLimitedRegion{
-                                regionId = regionIDs[i],
+                                regionId = regionGroupIds[i],
                                 islandIds = blockedIslandIdsCopy
                             });
                         }
@@ -114,15 +114,15 @@ namespace ValdaLia
                     }
 
                     var islandPopulator = availableIslands[islandSelection];
-                    var island = world.circles[islandPopulator.id];
-                    var j = world.islandArray[island.island];
+                    var circle = world.circles[islandPopulator.id];
+                    var islandData = world.islandArray[circle.island];
                     // An island that is full or where placement failed is dropped for this region,
                     // so the loop ends once no island is left.
                     if (islandPopulator.numberAdded < islandPopulator.max)
                     {
-                        if (TryPlaceRegion(world.GetRegion(regionIds[regionSelection]), _grid, j, ref island, world))
+                        if (TryPlaceRegion(world.GetRegion(regionIds[regionSelection]), _grid, islandData, ref circle, world))
                         {
-                            world.circles[islandPopulator.id] = island;
+                            world.circles[islandPopulator.id] = circle;
                             islandPopulator.numberAdded += 1;
                             availableIslands[islandSelection] = islandPopulator;
                             // On removal the index is not advanced, since RemoveAt shifts the next
@@ -146,7 +146,7 @@ namespace ValdaLia
                 regionIds.Dispose();
             }
 
-            regionIDs.Dispose();
+            regionGroupIds.Dispose();
         }
 
         private const int MAX_ITERATIONS = 64;
@@ -154,12 +154,12 @@ namespace ValdaLia
         /// Tries positions on ground tiles first, then anywhere in the circle, each up to 64 times.
         /// CheckPosition may shift the rectangle, and only the shifted one is stored.
         /// </summary>
-        private bool TryPlaceRegion(RegionDataStruct region, WorldObjGrid grid, IslandStruct isl, ref IslandCircle islandCircle, WorldStruct world)
+        private bool TryPlaceRegion(RegionDataStruct region, WorldObjGrid grid, IslandStruct island, ref IslandCircle islandCircle, WorldStruct world)
         {
             for (var j = 0; j < MAX_ITERATIONS; j += 1)
             {
                 var r = SelectRegionsJob.PickPositionOnIsland(ref islandCircle, world, region, ref _random);
-                if (SelectRegionsJob.CheckPosition(ref r, islandCircle.regions, grid, islandCircle, isl))
+                if (SelectRegionsJob.CheckPosition(ref r, islandCircle.regions, grid, islandCircle, island))
                 {
                     islandCircle.regions.Add(r);
                     return true;
@@ -169,7 +169,7 @@ namespace ValdaLia
             for (var j = 0; j < MAX_ITERATIONS; j += 1)
             {
                 var r = SelectRegionsJob.PickPositionInCircle(ref islandCircle, region, ref _random);
-                if (SelectRegionsJob.CheckPosition(ref r, islandCircle.regions, grid, islandCircle, isl))
+                if (SelectRegionsJob.CheckPosition(ref r, islandCircle.regions, grid, islandCircle, island))
                 {
                     islandCircle.regions.Add(r);
                     return true;

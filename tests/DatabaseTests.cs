@@ -26,7 +26,7 @@ namespace WorldGeneration.Tests
             Assert.Equal(0, WorldDatabase.GetBiomeId(WorldDatabase.biomeList[0]));
             Assert.Equal(0, WorldDatabase.GetPathAnchorId(WorldDatabase.pathAnchorList[0]));
             Assert.Equal(0, WorldDatabase.worldFragmentList[0].GetID());
-            Assert.Equal(1, WorldDatabase.GetTileById(WorldDatabase.groundTileList[0]));
+            Assert.Equal(1, WorldDatabase.GetTileId(WorldDatabase.groundTileList[0]));
             Assert.Equal(WorldDatabase.groundTileList.Count, WorldDatabase.GetMaxTileID());
             Assert.Equal(WorldDatabase.objectList.Count, WorldDatabase.GetMaxItemID());
             Assert.NotNull(WorldGenSettings.instance);
@@ -59,7 +59,7 @@ namespace WorldGeneration.Tests
             {
                 int Id(string island) => WorldDatabase.GetIslandId(WorldDatabase.islandList.Find(i => i.name == island));
                 int Object(string name) => WorldDatabase.GetObjectId(WorldDatabase.objectList.Find(o => o.name == name));
-                int Tile(string name) => WorldDatabase.GetTileById(WorldDatabase.groundTileList.Find(t => t.name == name));
+                int Tile(string name) => WorldDatabase.GetTileId(WorldDatabase.groundTileList.Find(t => t.name == name));
 
                 // Own regions and palette regions merged, higher priority first.
                 IslandStruct isle = data.GetIsland(Id("Isle"));

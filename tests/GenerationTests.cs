@@ -16,7 +16,7 @@ namespace WorldGeneration.Tests
     /// <summary>Job 4 and its stages 4a to 4i, on the example's world.</summary>
     public class GenerationTests
     {
-        private static int Tile(string name) => WorldDatabase.GetTileById(WorldDatabase.groundTileList.Find(t => t.name == name));
+        private static int Tile(string name) => WorldDatabase.GetTileId(WorldDatabase.groundTileList.Find(t => t.name == name));
         private static int Island(string name) => WorldDatabase.GetIslandId(WorldDatabase.islandList.Find(i => i.name == name));
         private static string ObjectName(Rectangle r) => WorldDatabase.GetWorldObjectById(r.dataId).name;
 

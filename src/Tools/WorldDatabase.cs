@@ -268,7 +268,7 @@ namespace ValdaLia.Tools
         /// Play mode only, and it throws in the editor. The tile ids come from Assets, not from
         /// _groundTileList order.
         /// </summary>
-        public static int GetTileById(TileBase tile)
+        public static int GetTileId(TileBase tile)
         {
             if (Application.isPlaying)
             {
