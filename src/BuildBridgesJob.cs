@@ -45,72 +45,72 @@ namespace ValdaLia {
         public void Execute()
         {
             UnsafeNativeList<IslandCircle> islands = world.circles;
-            UnsafeNativeList<IslandCircle> invertIslands = new UnsafeNativeList<IslandCircle>(Allocator.Temp);
-            UnsafeNativeList<IslandCircle> bridges = new UnsafeNativeList<IslandCircle>(Allocator.Temp);
+            UnsafeNativeList<IslandCircle> unlinkedIslands = new UnsafeNativeList<IslandCircle>(Allocator.Temp);
+            UnsafeNativeList<IslandCircle> linkedIslands = new UnsafeNativeList<IslandCircle>(Allocator.Temp);
             UnsafeNativeList<BridgeStruct> islandBridges = new UnsafeNativeList<BridgeStruct>(Allocator.Temp);
             for (int i = 0; i < islands.Length; i++)
             {
                 IslandCircle isl = islands[i];
-                IslandStruct islandSpawner = world.GetIsland(isl.island);
+                IslandStruct island = world.GetIsland(isl.island);
                 // Only islands flagged as connected take part; the rest get no bridges at all.
-                if (islandSpawner.isConnected.GetValue())
+                if (island.isConnected.GetValue())
                 {
-                    invertIslands.Add(isl);
+                    unlinkedIslands.Add(isl);
                 }
             }
             // Seeds the tree with one island. With no connected islands both lists stay empty and
             // no bridges are built.
-            if (invertIslands.Length > 0)
+            if (unlinkedIslands.Length > 0)
             {
-                bridges.Add(invertIslands[0]);
-                invertIslands.RemoveAtSwapBack(0);
+                linkedIslands.Add(unlinkedIslands[0]);
+                unlinkedIslands.RemoveAtSwapBack(0);
             }
 
             // Each pass joins the closest unlinked island to any linked one, so n connected
             // islands yield exactly n - 1 tree bridges.
-            while (invertIslands.Length > 0)
+            while (unlinkedIslands.Length > 0)
             {
                 // Searching every unlinked-linked pair per pass makes this cubic in the island
                 // count.
                 float shortestDist = float.MaxValue;
-                int bridgesIndex = 0;
-                int invertIslandsIndex = 0;
-                for (int i = 0; i < invertIslands.Length; i++)
+                int linkedIndex = 0;
+                int unlinkedIndex = 0;
+                for (int i = 0; i < unlinkedIslands.Length; i++)
                 {
-                    for (int k = 0; k < bridges.Length; k++)
+                    for (int k = 0; k < linkedIslands.Length; k++)
                     {
-                        float space = invertIslands[i].SpaceBetween(bridges[k]);
+                        float space = unlinkedIslands[i].SpaceBetween(linkedIslands[k]);
                         if (space < shortestDist)
                         {
                             shortestDist = space;
-                            bridgesIndex = k;
-                            invertIslandsIndex = i;
+                            linkedIndex = k;
+                            unlinkedIndex = i;
                         }
                     }
                 }
                 islandBridges.Add(new BridgeStruct(shortestDist,
-                                                       invertIslands[invertIslandsIndex],
-                                                       bridges[bridgesIndex]));
-                bridges.Add(invertIslands[invertIslandsIndex]);
+                                                       unlinkedIslands[unlinkedIndex],
+                                                       linkedIslands[linkedIndex]));
+                linkedIslands.Add(unlinkedIslands[unlinkedIndex]);
                 // Swap-back removal reorders the list, so indices are not kept between passes.
-                invertIslands.RemoveAtSwapBack(invertIslandsIndex);
+                unlinkedIslands.RemoveAtSwapBack(unlinkedIndex);
             }
 
-            for (int i = 0; i < bridges.Length; i++)
+            for (int i = 0; i < linkedIslands.Length; i++)
             {
                 // Starting at k = i includes self pairs; CheckIfBridgeExists rejects those by id,
                 // so no island is bridged to itself.
-                for (int k = i; k < bridges.Length; k++)
+                for (int k = i; k < linkedIslands.Length; k++)
                 {
-                    float dist = bridges[i].SpaceBetween(bridges[k]);
+                    float dist = linkedIslands[i].SpaceBetween(linkedIslands[k]);
                     // Extra bridges are added only between islands whose gap is within
                     // maxBridgeDistance.
                     if (dist > world.maxBridgeDistance)
                         continue;
-                    if (CheckIfBridgeExists(islandBridges, bridges[i], bridges[k]))
+                    if (CheckIfBridgeExists(islandBridges, linkedIslands[i], linkedIslands[k]))
                         continue;
 
-                    islandBridges.Add(new BridgeStruct(dist, bridges[i], bridges[k]));
+                    islandBridges.Add(new BridgeStruct(dist, linkedIslands[i], linkedIslands[k]));
                 }
             }
             for (int i = 0; i < islandBridges.Length; i++)
@@ -126,8 +126,8 @@ namespace ValdaLia {
             // job.
             world.objectGrid.SetValue(_grid);
             world.mapTiles = _mapArray;
-            invertIslands.Dispose();
-            bridges.Dispose();
+            unlinkedIslands.Dispose();
+            linkedIslands.Dispose();
             islandBridges.Dispose();
         }
 
@@ -178,25 +178,25 @@ namespace ValdaLia {
                 endCapWidth = islb.bridgeData.size.width;
 
 
-            BiomePaletteStruct g1, g2;
+            BiomePaletteStruct paletteA, paletteB;
 
             // A custom bridge biome gives the half bridge its own tile list; otherwise painted
             // tiles go to the island's own ground list.
             if (isla.useCustomBridgeBiome)
             {
-                g1 = world.GetBiome(isla.bridgeData.biome);
+                paletteA = world.GetBiome(isla.bridgeData.biome);
                 halfA.groundTiles = new UnsafeNativeList<int>(Allocator.Persistent);
 
             }
             else
-                g1 = world.GetBiome(isla.biomePaletteId);
+                paletteA = world.GetBiome(isla.biomePaletteId);
             if (islb.useCustomBridgeBiome)
             {
-                g2 = world.GetBiome(islb.bridgeData.biome);
+                paletteB = world.GetBiome(islb.bridgeData.biome);
                 halfB.groundTiles = new UnsafeNativeList<int>(Allocator.Persistent);
             }
             else
-                g2 = world.GetBiome(islb.biomePaletteId);
+                paletteB = world.GetBiome(islb.biomePaletteId);
 
             //Calculations before main loop
 
@@ -233,8 +233,8 @@ namespace ValdaLia {
             float generalMagnitude = sqrt(generalX * generalX +
                                           generalY * generalY);
 
-            float x1 = (endTile.x - startTile.x) / generalMagnitude; //Getting distance X and Y for forward movement vector
-            float x2 = (endTile.y - startTile.y) / generalMagnitude;
+            float stepX = (endTile.x - startTile.x) / generalMagnitude; //Getting distance X and Y for forward movement vector
+            float stepY = (endTile.y - startTile.y) / generalMagnitude;
 
             float2 normal;
             normal.x = -generalY;
@@ -248,8 +248,8 @@ namespace ValdaLia {
             float sin = math.sin(normalAngle); //Normal vector components
             float cos = math.cos(normalAngle);
 
-            x1 /= resolution;
-            x2 /= resolution;
+            stepX /= resolution;
+            stepY /= resolution;
             // With the islands on the same tile generalMagnitude is zero and the step vector
             // becomes NaN.
             for (float i = 0; i <= generalMagnitude * resolution; i++)
@@ -278,21 +278,21 @@ namespace ValdaLia {
                 bRight.x = currentX + cos * bridgeWidth;
                 bRight.y = currentY + sin * bridgeWidth; //Calculation for bridge max width on confirmed tile [i]
 
-                float tmpX = bRight.x - bLeft.x;
-                float tmpY = bRight.y - bLeft.y;
+                float spanX = bRight.x - bLeft.x;
+                float spanY = bRight.y - bLeft.y;
 
                 // Full left-to-right span times resolution, so the inner loop also takes two steps
                 // per tile.
-                float halfWidth = sqrt(tmpX * tmpX + tmpY * tmpY) * resolution; //Second loop magnitude
+                float widthSteps = sqrt(spanX * spanX + spanY * spanY) * resolution; //Second loop magnitude
                 float currX = bLeft.x;
                 float currY = bLeft.y;
 
-                float dirX = tmpX / halfWidth; //Second loop vector
-                float dirY = tmpY / halfWidth;
-                float decimalProgressI;
-                for (float j = 0; j <= halfWidth; j++)
+                float dirX = spanX / widthSteps; //Second loop vector
+                float dirY = spanY / widthSteps;
+                float acrossProgress;
+                for (float j = 0; j <= widthSteps; j++)
                 {
-                    decimalProgressI = distance(float2(currX, currY), bLeft) / distance(bRight, bLeft); //Decimal progress left -> right (in width)
+                    acrossProgress = distance(float2(currX, currY), bLeft) / distance(bRight, bLeft); //Decimal progress left -> right (in width)
 
                     IslandCircle isl;
                     float pScale;
@@ -309,25 +309,25 @@ namespace ValdaLia {
                         pScale = islb.perlinScale;
                     }
 
-                    if (Perlin(float2(currX, currY), isl, decimalProgressI, pScale, _perlinOffset))
+                    if (Perlin(float2(currX, currY), isl, acrossProgress, pScale, _perlinOffset))
                     {
                         // Noise shifts where A's palette ends so the seam between the two palettes
                         // is ragged, not a straight cut.
-                        float boderNoiseValue = noise.cnoise(float2(currX, currY) * borderNoiseScale) * borderNoise;
-                        bool useA = ratio + boderNoiseValue < middlePoint;
-                        bool biomeBool = useA ? isla.useCustomBridgeBiome : islb.useCustomBridgeBiome;
+                        float borderNoiseValue = noise.cnoise(float2(currX, currY) * borderNoiseScale) * borderNoise;
+                        bool useA = ratio + borderNoiseValue < middlePoint;
+                        bool useCustomBiome = useA ? isla.useCustomBridgeBiome : islb.useCustomBridgeBiome;
                         IslandCircle targetIsland = useA ? islandA : islandB;
                         int2 coord = new int2((int)currX, (int)currY);
                         // Blend is 0.5 at the split and runs from 0 on A's side to 1 on B's side
                         // once ratio is borderNoiseBlendScale away from it, moving the ground
                         // noise from A's palette to B's.
                         float blend = saturate(0.5f + (ratio - middlePoint) / (2 * borderNoiseBlendScale));
-                        int ground = GetGround(coord.x, coord.y, _perlinOffset, g1, g2, blend, useA);
+                        int ground = GetGround(coord.x, coord.y, _perlinOffset, paletteA, paletteB, blend, useA);
                         // Only tiles this call actually painted are recorded, so no tile lands in
                         // two ground lists.
                         if(SetTile(coord.x, coord.y, ground, mapArray))
                         {
-                            if(biomeBool)
+                            if(useCustomBiome)
                             {
                                 HalfBridge halfBridge = useA ? halfA : halfB;
                                 halfBridge.groundTiles.Add(coord.x + _width * coord.y); //Custom biome tiles for halfbridges
@@ -341,8 +341,8 @@ namespace ValdaLia {
                     currY += dirY;
                 }
 
-                currentX += x1;
-                currentY += x2; //Next tile forward
+                currentX += stepX;
+                currentY += stepY; //Next tile forward
             }
             islandA.halfBridges.Add(halfA);
             islandB.halfBridges.Add(halfB);
@@ -395,17 +395,17 @@ namespace ValdaLia {
             float value = lerp(pVal1, pVal2, blend); //Perlin value between biomes
 
             //Selected biome
-            BiomePaletteStruct b = useP1 ? p1 : p2;
+            BiomePaletteStruct palette = useP1 ? p1 : p2;
 
-            for (int i = 0; i < b.groundTiles.Length; i++)
+            for (int i = 0; i < palette.groundTiles.Length; i++)
             {
-                if (value <= b.groundTiles[i].threshold)
-                    return b.groundTiles[i].id;
+                if (value <= palette.groundTiles[i].threshold)
+                    return palette.groundTiles[i].id;
             }
 
             // Values above every threshold use the last tile; an empty palette would index out of
             // range here.
-            return b.groundTiles[b.groundTiles.Length - 1].id;
+            return palette.groundTiles[palette.groundTiles.Length - 1].id;
         }
 
         /// <summary>

@@ -80,7 +80,7 @@ namespace ValdaLia
             }
         }
         /// <summary>
-        /// Gets the position of the maximum values for this rectangle (top left).
+        /// Gets the position of the maximum values for this rectangle (top right).
         /// </summary>
         /// <returns>Maximum position of int2.</returns>
         public int2 max
@@ -91,7 +91,7 @@ namespace ValdaLia
             }
         }
         /// <summary>
-        /// Gets the position of the minimum values for this rectangle (bottom right).
+        /// Gets the position of the minimum values for this rectangle (bottom left).
         /// </summary>
         /// <returns>Minimum position of int2</returns>
         public int2 min

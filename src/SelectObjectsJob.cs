@@ -30,27 +30,27 @@ namespace ValdaLia
         public void Execute()
         {
             var circles = world.circles;
-            var maparray = world.mapTiles;
+            var mapArray = world.mapTiles;
 
             _random = MathUtil.GetRandom(seed);
             _grid = world.objectGrid.GetValue();
 
             for (var i = 0; i < circles.Length; i++)
             {
-                IslandCircle isl = circles[i];
-                IslandStruct isle = world.GetIsland(isl.island);
-                BiomePaletteStruct bp = world.GetBiome(isle.biomePaletteId);
-                SelectObjects(bp, isle, isl, maparray);
+                IslandCircle circle = circles[i];
+                IslandStruct island = world.GetIsland(circle.island);
+                BiomePaletteStruct bp = world.GetBiome(island.biomePaletteId);
+                SelectObjects(bp, island, circle, mapArray);
                 // The circle is a struct copy and is written back to keep any change made during
                 // selection.
-                circles[i] = isl;
+                circles[i] = circle;
             }
 
             world.objectGrid.SetValue(_grid);
-            world.mapTiles = maparray;
+            world.mapTiles = mapArray;
         }
 
-        private void SelectObjects(BiomePaletteStruct biomePalette, IslandStruct island, IslandCircle islandCircle, UnsafeNativeArray<int> maparray)
+        private void SelectObjects(BiomePaletteStruct biomePalette, IslandStruct island, IslandCircle islandCircle, UnsafeNativeArray<int> mapArray)
         {
             // Only area not taken by regions is filled. Area 500, region area 100 and density 0.05
             // give 20 spaces.
@@ -75,7 +75,7 @@ namespace ValdaLia
                     int count = obj.GetRandomCount(ref _random);
                     for (var j = 0; j < count; j += 1)
                     {
-                        var r = CreateObject(islandCircle, island, worldObj, maparray, world, ref _random, _grid, out var canPlace);
+                        var r = CreateObject(islandCircle, island, worldObj, mapArray, world, ref _random, _grid, out var canPlace);
                         if (!canPlace)
                             continue;
                         world.worldObjects.Add(r);
@@ -89,14 +89,14 @@ namespace ValdaLia
                     var areaOfSelectedObjectInSpaces = worldObj.width * worldObj.height;
                     var amountOfSelectedObj = amountOfSelectedObjectsSpaces / areaOfSelectedObjectInSpaces;
                     var amountOfSelectedObjectInt = (int)floor(amountOfSelectedObj);
-                    var option2 = _random.NextFloat(1);
+                    var roll = _random.NextFloat(1);
                     // The fraction becomes one more object with matching probability, so the 2.5
                     // case yields 3 half the time and 2 otherwise.
-                    if (option2 < amountOfSelectedObj - amountOfSelectedObjectInt){ amountOfSelectedObjectInt += 1; }
+                    if (roll < amountOfSelectedObj - amountOfSelectedObjectInt){ amountOfSelectedObjectInt += 1; }
 
                     for (var j = 0; j < amountOfSelectedObjectInt; j += 1)
                     {
-                        var r = CreateObject(islandCircle, island, worldObj, maparray, world, ref _random, _grid, out var canPlace);
+                        var r = CreateObject(islandCircle, island, worldObj, mapArray, world, ref _random, _grid, out var canPlace);
                         if (!canPlace)
                             continue;
                         world.worldObjects.Add(r);
@@ -114,7 +114,7 @@ namespace ValdaLia
                         // Tile indices are row-major: index = x + width * y.
                         var x = bridge.groundTiles[j] % world.width;
                         var y = bridge.groundTiles[j] / world.width;
-                        TryPlaceObjectOnBridge(x, y, maparray, world.GetBiome(island.bridgeData.biome));
+                        TryPlaceObjectOnBridge(x, y, mapArray, world.GetBiome(island.bridgeData.biome));
                     }
                 }
             }
@@ -224,7 +224,7 @@ namespace ValdaLia
             return grid.CheckCollision(r.x, r.y, r.width, r.height, GridObjectType.WorldObject, r.id);
         }
 
-        internal static bool VoidTileUnderneath(Rectangle r, int width, int height, UnsafeNativeArray<int> maparray)
+        internal static bool VoidTileUnderneath(Rectangle r, int width, int height, UnsafeNativeArray<int> mapArray)
         {
             // Any part outside the map counts as void, which also keeps the tile loops below
             // inside the array.
@@ -236,7 +236,7 @@ namespace ValdaLia
                 for (var k = r.y; k < r.y + r.height; k++)
                 {
                     // A tile value of 0 means empty ground.
-                    if (maparray[j + width * k] == WorldGenSettings.EMPTY_TILE)
+                    if (mapArray[j + width * k] == WorldGenSettings.EMPTY_TILE)
                         return true;
                 }
             }

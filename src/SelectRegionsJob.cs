@@ -55,17 +55,17 @@ namespace ValdaLia
             // already placed.
             for (var i = 0; i < circles.Length; i++)
             {
-                IslandCircle isl = circles[i];
-                IslandStruct isle = world.GetIsland(isl.island);
-                SelectRegions(world, isle, grid, ref isl);
-                PlaceRegionsOnGrid(isl.regions, ref grid);
-                circles[i] = isl;
+                IslandCircle circle = circles[i];
+                IslandStruct island = world.GetIsland(circle.island);
+                SelectRegions(world, island, grid, ref circle);
+                PlaceRegionsOnGrid(circle.regions, ref grid);
+                circles[i] = circle;
                 // Objects and tiles are only written in the optional phase, once every region of
                 // the island exists.
                 if (phase == Phase.OptionalRegions)
                 {
-                    DeserializeRegion(world, isl.regions, ref grid);
-                    PaintGround(world, isl.regions, ref grid);
+                    DeserializeRegion(world, circle.regions, ref grid);
+                    PaintGround(world, circle.regions, ref grid);
                 }
             }
 
@@ -97,7 +97,7 @@ namespace ValdaLia
 
         public void SelectRegions(RegionDistributionStruct region, WorldStruct worldStruct, WorldObjGrid grid, IslandStruct isl, ref IslandCircle islandCircle, ref UnsafeNativeList<Rectangle> rectangles, ref int area)
         {
-            var selectRegion = 0;
+            var regionIndex = 0;
             region.regionIDs.Randomize(ref _random);
             if (region.density > 0)
             {
@@ -110,12 +110,12 @@ namespace ValdaLia
                 // The first failed placement ends filling, even if space remains.
                 while (success)
                 {
-                    RegionDataStruct regionDat = worldStruct.GetRegion(region.regionIDs[selectRegion]);
-                    var regionArea = regionDat.width * regionDat.height;
+                    RegionDataStruct regionData = worldStruct.GetRegion(region.regionIDs[regionIndex]);
+                    var regionArea = regionData.width * regionData.height;
 
                     if (selectedNumberOfSpaces + regionArea <= amountOfSpaces)
                     {
-                        success = CreateRegion(rectangles, grid, ref islandCircle, isl, worldStruct, regionDat, region.priority);
+                        success = CreateRegion(rectangles, grid, ref islandCircle, isl, worldStruct, regionData, region.priority);
                         if (success)
                         {
                             selectedNumberOfSpaces += regionArea;
@@ -127,10 +127,10 @@ namespace ValdaLia
                         success = false;
                     }
 
-                    selectRegion += 1;
-                    if (selectRegion >= region.regionIDs.Length)
+                    regionIndex += 1;
+                    if (regionIndex >= region.regionIDs.Length)
                     {
-                        selectRegion = 0;
+                        regionIndex = 0;
                         region.regionIDs.Randomize(ref _random);
                     }
                 }
@@ -143,16 +143,16 @@ namespace ValdaLia
 
                 for (var j = 0; j < n; j += 1)
                 {
-                    RegionDataStruct regionDat = worldStruct.GetRegion(region.regionIDs[selectRegion]);
-                    if (CreateRegion(rectangles, grid, ref islandCircle, isl, worldStruct, regionDat, region.priority))
+                    RegionDataStruct regionData = worldStruct.GetRegion(region.regionIDs[regionIndex]);
+                    if (CreateRegion(rectangles, grid, ref islandCircle, isl, worldStruct, regionData, region.priority))
                     {
-                        area += regionDat.width * regionDat.height;
+                        area += regionData.width * regionData.height;
                     }
 
-                    selectRegion += 1;
-                    if (selectRegion >= region.regionIDs.Length)
+                    regionIndex += 1;
+                    if (regionIndex >= region.regionIDs.Length)
                     {
-                        selectRegion = 0;
+                        regionIndex = 0;
                         region.regionIDs.Randomize(ref _random);
                     }
                 }
@@ -184,9 +184,9 @@ namespace ValdaLia
         /// May move r1 into the island or beside an overlapped region; callers must keep the
         /// updated rectangle.
         /// </summary>
-        internal static bool CheckPosition(ref Rectangle r1, UnsafeNativeList<Rectangle> rectangles, WorldObjGrid grid, IslandCircle island, IslandStruct isl)
+        internal static bool CheckPosition(ref Rectangle r1, UnsafeNativeList<Rectangle> rectangles, WorldObjGrid grid, IslandCircle circle, IslandStruct isl)
         {
-            if (!TryMoveIntoIsland(ref r1, island, isl))
+            if (!TryMoveIntoIsland(ref r1, circle, isl))
                 return false;
 
             if (grid.CheckCollision(r1.x, r1.y, r1.width, r1.height, GridObjectType.Region, r1.id))
@@ -196,7 +196,7 @@ namespace ValdaLia
             {
                 Rectangle r2 = rectangles[i];
                 if (r1.Overlaps(r2))
-                    return TryPack(ref r1, r2, rectangles, island, isl);
+                    return TryPack(ref r1, r2, rectangles, circle, isl);
             }
 
             return true;
@@ -206,16 +206,16 @@ namespace ValdaLia
         /// Pushes r1 along one axis so its edge meets r2's edge, chosen by where r1 lies relative
         /// to r2.
         /// </summary>
-        private static bool TryPack(ref Rectangle r1, Rectangle r2, UnsafeNativeList<Rectangle> rectangles, IslandCircle island, IslandStruct isl)
+        private static bool TryPack(ref Rectangle r1, Rectangle r2, UnsafeNativeList<Rectangle> rectangles, IslandCircle circle, IslandStruct isl)
         {
             var direction = new Vector2Int();
-            var right = r1.x < r2.x;
+            var left = r1.x < r2.x;
             var below = r1.y < r2.y;
-            if (right && below)
+            if (left && below)
             {
                 direction.x = r2.x - (r1.x + r1.width);
             }
-            else if (right)
+            else if (left)
             {
                 direction.y = r2.y + r2.height - r1.y;
             }
@@ -231,7 +231,7 @@ namespace ValdaLia
             r1.x += direction.x;
             r1.y += direction.y;
 
-            if (!TryMoveIntoIsland (ref r1, island, isl))
+            if (!TryMoveIntoIsland (ref r1, circle, isl))
                 return false;
 
             for (var i = 0; i < rectangles.Length; i += 1)
@@ -245,23 +245,23 @@ namespace ValdaLia
 
         private static bool TryMoveIntoIsland(ref Rectangle r, IslandCircle c, IslandStruct isl)
         {
+            var topLeft = (float2)r.max;
             var topRight = (float2)r.max;
-            var bottomRight = (float2)r.max;
             var bottomLeft = (float2)r.min;
-            var topLeft = (float2)r.min;
+            var bottomRight = (float2)r.min;
 
             // The x values are swapped so the four points cover all corners of the rectangle.
-            topLeft.x = bottomRight.x;
-            topRight.x = bottomLeft.x;
+            bottomRight.x = topRight.x;
+            topLeft.x = bottomLeft.x;
 
             // Each corner outside pulls the whole rectangle; later moves can undo earlier ones,
             // hence the final check.
+            if (!c.InsideIsland(topLeft, !isl.useCustomBridgeBiome))
+                r = MoveIntoIsland(r, topLeft, c);
             if (!c.InsideIsland(topRight, !isl.useCustomBridgeBiome))
                 r = MoveIntoIsland(r, topRight, c);
             if (!c.InsideIsland(bottomRight, !isl.useCustomBridgeBiome))
                 r = MoveIntoIsland(r, bottomRight, c);
-            if (!c.InsideIsland(topLeft, !isl.useCustomBridgeBiome))
-                r = MoveIntoIsland(r, topLeft, c);
             if (!c.InsideIsland(bottomLeft, !isl.useCustomBridgeBiome))
                 r = MoveIntoIsland(r, bottomLeft, c);
 
@@ -309,17 +309,17 @@ namespace ValdaLia
 
         private static bool IsInsideIsland(Rectangle r, IslandCircle c, IslandStruct isl)
         {
+            var topLeft = (float2)r.max;
             var topRight = (float2)r.max;
-            var bottomRight = (float2)r.max;
             var bottomLeft = (float2)r.min;
-            var topLeft = (float2)r.min;
+            var bottomRight = (float2)r.min;
 
-            topLeft.x = bottomRight.x;
-            topRight.x = bottomLeft.x;
+            bottomRight.x = topRight.x;
+            topLeft.x = bottomLeft.x;
 
-            return c.InsideIsland(topRight, !isl.useCustomBridgeBiome)
+            return c.InsideIsland(topLeft, !isl.useCustomBridgeBiome)
+                   && c.InsideIsland(topRight, !isl.useCustomBridgeBiome)
                    && c.InsideIsland(bottomRight, !isl.useCustomBridgeBiome)
-                   && c.InsideIsland(topLeft, !isl.useCustomBridgeBiome)
                    && c.InsideIsland(bottomLeft, !isl.useCustomBridgeBiome);
         }
 
@@ -375,9 +375,9 @@ namespace ValdaLia
             }
         }
 
-        private void PlaceRegionObjectInGrid(Rectangle worldStructRect, ref WorldObjGrid grid)
+        private void PlaceRegionObjectInGrid(Rectangle objectRect, ref WorldObjGrid grid)
         {
-            grid.PlaceObject(worldStructRect.x, worldStructRect.y, worldStructRect.width, worldStructRect.height, GridObjectType.WorldObject, worldStructRect.id, worldStructRect.dataId);
+            grid.PlaceObject(objectRect.x, objectRect.y, objectRect.width, objectRect.height, GridObjectType.WorldObject, objectRect.id, objectRect.dataId);
         }
 
         private void PlaceTileInGrid(int2 location, Rectangle regionRect, ref WorldObjGrid grid)
@@ -405,16 +405,16 @@ namespace ValdaLia
 
                     // The object id is its index in worldObjects, so it must be taken right before
                     // the add.
-                    var worldStructRect = new Rectangle(worldStruct.worldObjects.Length, 0, 0, worldObj.width, worldObj.height, false, 
+                    var objectRect = new Rectangle(worldStruct.worldObjects.Length, 0, 0, worldObj.width, worldObj.height, false, 
                         SelectObjectsJob.SelectObject(ref _random, worldObj, true));
 
                     // ObjectPivotType == CENTER
-                    worldStructRect.x = (int)floor(r.x + regionData.objects[j].tilePosition.x - worldObj.width / 2);
+                    objectRect.x = (int)floor(r.x + regionData.objects[j].tilePosition.x - worldObj.width / 2);
                     // Width/2 is integer division, so a width of 3 shifts by 1.
-                    worldStructRect.y = (int)floor(r.y + regionData.objects[j].tilePosition.y - worldObj.height / 2);
+                    objectRect.y = (int)floor(r.y + regionData.objects[j].tilePosition.y - worldObj.height / 2);
 
-                    worldStruct.worldObjects.Add(worldStructRect);
-                    PlaceRegionObjectInGrid(worldStructRect, ref grid);
+                    worldStruct.worldObjects.Add(objectRect);
+                    PlaceRegionObjectInGrid(objectRect, ref grid);
                 }
             }
         }

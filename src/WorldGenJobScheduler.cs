@@ -40,11 +40,11 @@ namespace ValdaLia
             // Without the write-back the new table would be lost.
             for (int i = 0; i < world.biomeArray.Length; i++)
             {
-                BiomePaletteStruct bs = world.biomeArray[i];
+                BiomePaletteStruct biome = world.biomeArray[i];
                 // The table is allocated with the caller's allocator, so it lives as long as the
                 // world data and must be freed with it.
-                bs.objectDistribution = WeightedRandom.BuildAliasTable(bs.objectDensities, allocator);
-                world.biomeArray[i] = bs;
+                biome.objectDistribution = WeightedRandom.BuildAliasTable(biome.objectDensities, allocator);
+                world.biomeArray[i] = biome;
             }
         }
     }

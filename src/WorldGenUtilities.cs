@@ -25,7 +25,7 @@ namespace ValdaLia
             bool locked = false;
             for (int j = 0; j < worldFragmentsLockArray.Length; j++)
             {
-                bool unpacked = false;
+                bool groupUnlocked = false;
 
                 var unlockIds = worldFragmentsLockArray[j];
 
@@ -34,17 +34,17 @@ namespace ValdaLia
                 {
                     if (world.IsFragmentUnlocked(unlockIds[k]))
                     {
-                        unpacked = true;
+                        groupUnlocked = true;
                     }
                     else
                     {
-                        unpacked = false;
+                        groupUnlocked = false;
                         break;
                     }
                 }
 
                 // A group with no ids leaves this flag false, so an empty group never locks.
-                if (unpacked)
+                if (groupUnlocked)
                 {
                     locked = true;
                     break;
@@ -65,7 +65,7 @@ namespace ValdaLia
             for(int j = 0; j < worldFragmentsUnlockArray.Length; j++)
             {
                 // A group with no ids stays true, so an empty group counts as unlocked.
-                bool unpacked = true;
+                bool groupUnlocked = true;
     
                 var unlockIds = worldFragmentsUnlockArray[j];
     
@@ -73,11 +73,11 @@ namespace ValdaLia
                 {
                     if (!world.IsFragmentUnlocked(unlockIds[k]))
                     {
-                        unpacked = false;
+                        groupUnlocked = false;
                     }
                 }
     
-                if (unpacked)
+                if (groupUnlocked)
                 {
                     unlocked = true;
                 }

@@ -117,12 +117,12 @@ namespace ValdaLia {
         private static UnsafeNativeArray<IslandSpawnerStruct> FlattenIslands(List<IslandSpawner> islands, Allocator allocator)
         {
             int count = FlattenRecursive(islands, default(UnsafeNativeArray<IslandSpawnerStruct>), Allocator.None, 0, -1);
-            UnsafeNativeArray<IslandSpawnerStruct> islandArray = new UnsafeNativeArray<IslandSpawnerStruct>(count, allocator, NativeArrayOptions.ClearMemory);
-            FlattenRecursive(islands, islandArray, allocator, 0, -1);
-            return islandArray;
+            UnsafeNativeArray<IslandSpawnerStruct> spawnerArray = new UnsafeNativeArray<IslandSpawnerStruct>(count, allocator, NativeArrayOptions.ClearMemory);
+            FlattenRecursive(islands, spawnerArray, allocator, 0, -1);
+            return spawnerArray;
         }
 
-        private static int FlattenRecursive(List<IslandSpawner> islands, UnsafeNativeArray<IslandSpawnerStruct> islandArray, Allocator allocator, int startIndex, int parentIndex)
+        private static int FlattenRecursive(List<IslandSpawner> islands, UnsafeNativeArray<IslandSpawnerStruct> spawnerArray, Allocator allocator, int startIndex, int parentIndex)
         {
             if (islands == null)
                 return 0;
@@ -130,7 +130,7 @@ namespace ValdaLia {
             for (int i = 0; i < islands.Count; i++)
             {
                 // In the counting pass the array is not created, so only the count is returned.
-                if (islandArray.IsCreated)
+                if (spawnerArray.IsCreated)
                 {
                     IslandSpawner spawner = islands[i];
                     // Logs a null island but carries on and still looks up its id.
@@ -139,15 +139,15 @@ namespace ValdaLia {
                         UnityEngine.Debug.LogError(string.Format("Null island found at index {0} while generating world!", i));
                     }
                     int islandId = WorldDatabase.GetIslandId(spawner.island);
-                    IslandSpawnerStruct spawnerStruct = islandArray[startIndex + count];
+                    IslandSpawnerStruct spawnerStruct = spawnerArray[startIndex + count];
                     spawnerStruct.Setup(islandId, spawner, parentIndex, allocator);
-                    islandArray[startIndex + count] = spawnerStruct;
+                    spawnerArray[startIndex + count] = spawnerStruct;
                 }
                 int index = startIndex + count;
                 count++;
                 // Children take the slots right after their parent, and their count moves the next
                 // sibling past them.
-                count += FlattenRecursive(islands[i].children, islandArray, allocator, startIndex + count, index);
+                count += FlattenRecursive(islands[i].children, spawnerArray, allocator, startIndex + count, index);
             }
             return count;
         }
