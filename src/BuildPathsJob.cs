@@ -278,8 +278,8 @@ namespace ValdaLia
       
       var pathType = _world.pathTypeArray[path.pathTypeId];
       var startAnchor = _world.placedPathAnchors[path.startAnchorId];
-      var startObj = _world.pathAnchorArray[startAnchor.pathAnchorId];
-      float terminationCost = startObj.terminateIfCostExceeds;
+      var startAnchorType = _world.pathAnchorArray[startAnchor.pathAnchorId];
+      float terminationCost = startAnchorType.terminateIfCostExceeds;
 
       queue.Push(new Node
       {

@@ -41,7 +41,7 @@ namespace ValdaLia
             SortById(circles);
         }
         /// <summary>
-        /// Separates all circles inside the given array and keeps them within 4 min and max values.
+        /// Separates all circles inside the given array and keeps them within the min and max values.
         /// </summary>
         /// <param name="circles">The array to modify.</param>
         /// <param name="min">The minimum values of the border rectangle.</param>
@@ -358,7 +358,7 @@ namespace ValdaLia
                 res.y = p3.y;
                 return res;
             }
-            // same as above, except for the hori.x of y
+            // same as above, for a horizontal line (equal y)
             else if (p1.y == p2.y)
             {
                 res.x = p3.x;
